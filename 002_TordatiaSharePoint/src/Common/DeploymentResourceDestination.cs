@@ -1,0 +1,11 @@
+namespace Tordatia.SharePoint.Common
+{
+    public enum DeploymentResourceDestination
+    {
+        WebApplications,
+        CentralAdministration,
+        Both,
+        Delete
+
+    }
+}

@@ -1,0 +1,10 @@
+namespace Tordatia.SharePoint.Common
+{
+    public enum DeploymentResourceType
+    {
+        WebAppSiteMap,
+        AdminSiteMap,
+        ResourceFile,
+        HiveFile
+    }
+}

@@ -1,0 +1,9 @@
+namespace Tordatia.SharePoint.DocumentConverter.PDF.Events
+{
+	public enum EventType
+	{
+		Insert,
+		Open,
+		Update
+	}
+}

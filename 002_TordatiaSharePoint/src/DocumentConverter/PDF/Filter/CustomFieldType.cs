@@ -1,0 +1,4 @@
+namespace Tordatia.SharePoint.DocumentConverter.PDF.Filter
+{
+	public enum CustomFieldType { Text, CurrentUser }
+}

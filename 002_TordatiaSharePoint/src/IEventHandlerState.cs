@@ -1,0 +1,8 @@
+using System;
+
+internal interface IEventHandlerState : IDisposable
+{
+	bool IsEnabled { get; }
+
+	bool IsEnabledForInsertOrUpdateEvents { get; }
+}
