@@ -1,0 +1,40 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace Tordatia.Win32.PInvoke
+{
+    /// <summary>
+    /// Logon types of LogonUser (winbase.h).
+    /// </summary>
+    public enum LogonTypes
+    {
+        Interactive = 2,
+        Network = 3,
+        Batch = 4,
+        Service = 5,
+        NetworkCleartext = 8,
+        NewCredentials = 9
+    }
+
+    /// <summary>
+    /// Logon providers of LogonUser (winbase.h).
+    /// </summary>
+    public enum LogonProviders
+    {
+        Default = 0,
+        WinNT40 = 2,
+        WinNT50 = 3
+    }
+
+    /// <summary>
+    /// Calls into advapi32.dll.
+    /// </summary>
+    public static class Advapi32
+    {
+        /// <summary>
+        /// Logs the user on to the local computer; the token must be closed with Kernel32.CloseHandle.
+        /// </summary>
+        [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        public static extern bool LogonUser(string user, string domain, string password, LogonTypes logonType, LogonProviders logonProvider, ref IntPtr token);
+    }
+}
