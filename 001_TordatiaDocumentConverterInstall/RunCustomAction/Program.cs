@@ -2,7 +2,7 @@
 //   mono RunCustomAction.exe ACTION [NAME=VALUE]...
 // creates a session with the given properties, calls the [CustomAction] method named ACTION on CustomActions
 // (found by reflection, as Windows Installer finds it in the custom-action assembly), and prints the result,
-// the session log and every property afterwards. Exit code 0 on Success, 1 otherwise.
+// the session log and every property afterwards (an exception out of the action fails it, as under DTF). Exit code 0 on Success, 1 otherwise.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -39,7 +39,18 @@ internal static class Program
         }
 
         Session session = new Session(properties);
-        ActionResult result = (ActionResult)action.Invoke(null, new object[] { session });
+        ActionResult result;
+        try
+        {
+            result = (ActionResult)action.Invoke(null, new object[] { session });
+        }
+        catch (TargetInvocationException e)
+        {
+            // As Windows Installer's DTF host: an exception out of a custom action fails it and goes to the log
+            session.Log("Exception thrown by custom action:");
+            session.Log(e.InnerException.ToString());
+            result = ActionResult.Failure;
+        }
 
         Console.WriteLine(string.Format("ActionResult: {0}", result));
         Console.WriteLine("Log:");
