@@ -23,6 +23,7 @@ namespace Tordatia.Printing
         private const int PRINTER_ALL_ACCESS = 0x000F000C;
         private const int ERROR_INSUFFICIENT_BUFFER = 122;
         private const uint PRINTER_ATTRIBUTE_LOCAL = 0x00000040;
+        private const uint UPDP_SILENT_UPLOAD = 0x00000001;
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         private struct PRINTER_INFO_2
@@ -150,7 +151,7 @@ namespace Tordatia.Printing
 
             StringBuilder storedInfPath = new StringBuilder(260);
             uint length = (uint)storedInfPath.Capacity;
-            Marshal.ThrowExceptionForHR(UploadPrinterDriverPackage(null, infPath, null, 0, IntPtr.Zero, storedInfPath, ref length));
+            Marshal.ThrowExceptionForHR(UploadPrinterDriverPackage(null, infPath, null, UPDP_SILENT_UPLOAD, IntPtr.Zero, storedInfPath, ref length));
             Marshal.ThrowExceptionForHR(InstallPrinterDriverFromPackage(null, storedInfPath.ToString(), DRIVER_NAME, null, 0));
 
             PRINTER_INFO_2 printer = new PRINTER_INFO_2();
