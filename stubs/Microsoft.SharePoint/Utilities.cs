@@ -1,0 +1,33 @@
+// Stand-in for SharePoint 2013's utilities (Microsoft.SharePoint.Utilities) over the in-memory farm, plus one
+// internal type for each namespace the project only names in using directives.
+using System.IO;
+using Microsoft.SharePoint.Administration;
+
+namespace Microsoft.SharePoint.Utilities
+{
+    /// <summary>SharePoint utilities.</summary>
+    public static class SPUtility
+    {
+        /// <summary>A path in the SharePoint hive folder (the farm file's hive=).</summary>
+        public static string GetGenericSetupPath(string strSubdir)
+        {
+            return Path.Combine(SPFarm.Local.HivePath, strSubdir);
+        }
+    }
+}
+
+namespace Microsoft.SharePoint.WebPartPages
+{
+    /// <summary>Placeholder: the project only names this namespace in using directives.</summary>
+    internal static class WebPartPagesNamespace
+    {
+    }
+}
+
+namespace Microsoft.SharePoint.Workflow
+{
+    /// <summary>Placeholder: the project only names this namespace in using directives.</summary>
+    internal static class WorkflowNamespace
+    {
+    }
+}
