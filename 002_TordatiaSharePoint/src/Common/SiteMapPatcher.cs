@@ -44,7 +44,7 @@ namespace Tordatia.SharePoint.Common
                 list2.Add(SPWebService.AdministrationService);
             }
 
-            if (resource.Destination == DeploymentResourceDestination.WebFrontEnd || resource.Destination == DeploymentResourceDestination.Both)
+            if (resource.Destination == DeploymentResourceDestination.WebApplications || resource.Destination == DeploymentResourceDestination.Both)
             {
                 list2.Add(SPFarm.Local.Services.GetValue<SPWebService>(string.Empty));
             }

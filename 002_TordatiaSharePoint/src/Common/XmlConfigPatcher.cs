@@ -39,7 +39,7 @@ namespace Tordatia.SharePoint.Common
                 {
                     foreach (KeyValuePair<SPUrlZone, SPIisSettings> item3 in item2.IisSettings)
                     {
-                        string text = item3.Value.Path.FullName + "\\web.config";
+                        string text = Path.Combine(item3.Value.Path.FullName, "web.config");
                         if (File.Exists(text))
                         {
                             XmlDocument xmlDocument = new XmlDocument();

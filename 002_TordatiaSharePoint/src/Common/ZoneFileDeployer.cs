@@ -26,7 +26,7 @@ namespace Tordatia.SharePoint.Common
             {
                 list.Add(SPWebService.AdministrationService);
             }
-            if (resource.Destination == DeploymentResourceDestination.WebFrontEnd || resource.Destination == DeploymentResourceDestination.Both)
+            if (resource.Destination == DeploymentResourceDestination.WebApplications || resource.Destination == DeploymentResourceDestination.Both)
             {
                 list.Add(SPFarm.Local.Services.GetValue<SPWebService>(string.Empty));
             }
@@ -52,7 +52,7 @@ namespace Tordatia.SharePoint.Common
                         flag = true;
                     }
 
-                    if (resource.Destination == DeploymentResourceDestination.WebFrontEnd && !item2.IsAdministrationWebApplication)
+                    if (resource.Destination == DeploymentResourceDestination.WebApplications && !item2.IsAdministrationWebApplication)
                     {
                         flag = true;
                     }
@@ -67,7 +67,7 @@ namespace Tordatia.SharePoint.Common
                             {
                                 if (Directory.Exists(Path.Combine(item3.Value.Path.FullName, "bin")))
                                 {
-                                    string destFileName = Path.Combine(item3.Value.Path.FullName, "bin\\" + Path.GetFileName(text2));
+                                    string destFileName = Path.Combine(item3.Value.Path.FullName, "bin", Path.GetFileName(text2));
                                     File.Copy(text2, destFileName, true);
                                 }
                             }

@@ -38,8 +38,8 @@ namespace Tordatia.SharePoint.PDFEditor
 					}
 				}
 
-				if ( (_nameList.Count > 0) && (! _nameList.Contains(Consts.TORDATIA_PDFEDITOR_STS.ToLower()))) {
-					_nameList.Add(Consts.TORDATIA_PDFEDITOR_STS.ToLower());
+				if ( (_nameList.Count > 0) && (! _nameList.Contains(Constants.TORDATIA_PDFEDITOR_STS.ToLower()))) {
+					_nameList.Add(Constants.TORDATIA_PDFEDITOR_STS.ToLower());
 				}
 			}
 		}

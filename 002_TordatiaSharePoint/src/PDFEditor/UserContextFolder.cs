@@ -92,7 +92,7 @@ namespace Tordatia.SharePoint.PDFEditor
 			{
 				if ( _contextFolder.Item == null)
 				{
-					ret_val = this._web.Lists [_contextFolder.ParentListId].DoesUserHavePermissions (user, SPBasePermissions.AddListItems);
+					ret_val = _contextFolder.ParentWeb.Lists [_contextFolder.ParentListId].DoesUserHavePermissions (user, SPBasePermissions.AddListItems);
 				}
 				else
 				{
@@ -124,15 +124,15 @@ namespace Tordatia.SharePoint.PDFEditor
 		{
 			string completefolderPath = string.Empty;
 
-			if (inputFolderPath.IndexOf (Consts.URL_STRING_PROTOCOL) < 0)
+			if (inputFolderPath.IndexOf (Constants.URL_STRING_PROTOCOL) < 0)
 			{
-				if (inputFolderPath.StartsWith(Consts.URL_PATH_SEPARATOR))
+				if (inputFolderPath.StartsWith(Constants.URL_PATH_SEPARATOR))
 				{
 					completefolderPath = PathTokens.ExtractNameAndVersion(web.Site.Url) + inputFolderPath;
 				}
 				else
 				{
-					completefolderPath = web.Url + Consts.URL_PATH_SEPARATOR + inputFolderPath;
+					completefolderPath = web.Url + Constants.URL_PATH_SEPARATOR + inputFolderPath;
 				}
 			}
 			
