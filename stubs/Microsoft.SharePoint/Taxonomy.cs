@@ -8,94 +8,86 @@ using System.Xml.Linq;
 
 namespace Microsoft.SharePoint.Taxonomy
 {
-    /// <summary>A managed metadata field (farm file type "TaxonomyFieldType").</summary>
-    public class TaxonomyField : SPField
-    {
-        internal TaxonomyField(XElement element) : base(element)
-        {
-        }
+	/// <summary>A managed metadata field (farm file type "TaxonomyFieldType").</summary>
+	public class TaxonomyField : SPField
+	{
+		internal TaxonomyField(XElement element) : base(element)
+		{
+		}
 
-        /// <summary>Whether the field holds several terms.</summary>
-        public bool AllowMultipleValues
-        {
-            get { return AllowMultiple; }
-        }
+		/// <summary>Whether the field holds several terms.</summary>
+		public bool AllowMultipleValues
+		{
+			get { return AllowMultiple; }
+		}
 
-        public override Type FieldValueType
-        {
-            get { return AllowMultipleValues ? typeof(TaxonomyFieldValueCollection) : typeof(TaxonomyFieldValue); }
-        }
+		public override Type FieldValueType
+		{
+			get { return AllowMultipleValues ? typeof(TaxonomyFieldValueCollection) : typeof(TaxonomyFieldValue); }
+		}
 
-        /// <summary>Stores the term in the item (kept by the item's Update()).</summary>
-        public void SetFieldValue(SPListItem item, TaxonomyFieldValue taxValue)
-        {
-            item[InternalName] = taxValue;
-        }
+		/// <summary>Stores the term in the item (kept by the item's Update()).</summary>
+		public void SetFieldValue(SPListItem item, TaxonomyFieldValue taxValue)
+		{
+			item[InternalName] = taxValue;
+		}
 
-        /// <summary>Stores the terms in the item (kept by the item's Update()).</summary>
-        public void SetFieldValue(SPListItem item, TaxonomyFieldValueCollection taxValueCollection)
-        {
-            item[InternalName] = taxValueCollection;
-        }
+		/// <summary>Stores the terms in the item (kept by the item's Update()).</summary>
+		public void SetFieldValue(SPListItem item, TaxonomyFieldValueCollection taxValueCollection)
+		{
+			item[InternalName] = taxValueCollection;
+		}
 
-        internal override object GetFieldValue(string text, SPWeb web)
-        {
-            if (string.IsNullOrEmpty(text))
-            {
-                return null;
-            }
-            return AllowMultipleValues ? (object)new TaxonomyFieldValueCollection(text) : new TaxonomyFieldValue(text);
-        }
-    }
+		internal override object GetFieldValue(string text, SPWeb web)
+		{
+			if (string.IsNullOrEmpty(text))
+			{
+				return null;
+			}
+			return AllowMultipleValues ? (object)new TaxonomyFieldValueCollection(text) : new TaxonomyFieldValue(text);
+		}
+	}
 
-    /// <summary>A term of a taxonomy field: "Label|TermGuid".</summary>
-    public class TaxonomyFieldValue
-    {
-        public TaxonomyFieldValue()
-        {
-        }
+	/// <summary>A term of a taxonomy field: "Label|TermGuid".</summary>
+	public class TaxonomyFieldValue
+	{
+		public TaxonomyFieldValue()
+		{
+		}
 
-        public TaxonomyFieldValue(SPField parentField)
-        {
-        }
+		/// <summary>Parses "Label|TermGuid".</summary>
+		public TaxonomyFieldValue(string fieldValue)
+		{
+			int separator = fieldValue.LastIndexOf('|');
+			Label = separator < 0 ? fieldValue : fieldValue.Substring(0, separator);
+			TermGuid = separator < 0 ? string.Empty : fieldValue.Substring(separator + 1);
+		}
 
-        /// <summary>Parses "Label|TermGuid".</summary>
-        public TaxonomyFieldValue(string fieldValue)
-        {
-            int separator = fieldValue.LastIndexOf('|');
-            Label = separator < 0 ? fieldValue : fieldValue.Substring(0, separator);
-            TermGuid = separator < 0 ? string.Empty : fieldValue.Substring(separator + 1);
-        }
+		public string Label { get; set; }
 
-        public string Label { get; set; }
+		public string TermGuid { get; set; }
 
-        public string TermGuid { get; set; }
+		public override string ToString()
+		{
+			return Label + "|" + TermGuid;
+		}
+	}
 
-        public override string ToString()
-        {
-            return Label + "|" + TermGuid;
-        }
-    }
+	/// <summary>Terms of a multi-value taxonomy field: "Label|TermGuid;Label|TermGuid".</summary>
+	public class TaxonomyFieldValueCollection : List<TaxonomyFieldValue>
+	{
+		public TaxonomyFieldValueCollection()
+		{
+		}
 
-    /// <summary>Terms of a multi-value taxonomy field: "Label|TermGuid;Label|TermGuid".</summary>
-    public class TaxonomyFieldValueCollection : List<TaxonomyFieldValue>
-    {
-        public TaxonomyFieldValueCollection()
-        {
-        }
+		public TaxonomyFieldValueCollection(string fieldValue)
+		{
+			AddRange(fieldValue.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(v => new TaxonomyFieldValue(v)));
+		}
 
-        public TaxonomyFieldValueCollection(SPField parentField)
-        {
-        }
-
-        public TaxonomyFieldValueCollection(string fieldValue)
-        {
-            AddRange(fieldValue.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(v => new TaxonomyFieldValue(v)));
-        }
-
-        public override string ToString()
-        {
-            return string.Join(";", this.Select(v => v.ToString()));
-        }
-    }
+		public override string ToString()
+		{
+			return string.Join(";", this.Select(v => v.ToString()));
+		}
+	}
 }

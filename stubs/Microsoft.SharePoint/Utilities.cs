@@ -5,29 +5,29 @@ using Microsoft.SharePoint.Administration;
 
 namespace Microsoft.SharePoint.Utilities
 {
-    /// <summary>SharePoint utilities.</summary>
-    public static class SPUtility
-    {
-        /// <summary>A path in the SharePoint hive folder (the farm file's hive=).</summary>
-        public static string GetGenericSetupPath(string strSubdir)
-        {
-            return Path.Combine(SPFarm.Local.HivePath, strSubdir);
-        }
-    }
+	/// <summary>SharePoint utilities.</summary>
+	public static class SPUtility
+	{
+		/// <summary>A path in the SharePoint hive folder (the farm file's hive=).</summary>
+		public static string GetGenericSetupPath(string strSubdir)
+		{
+			return Path.Combine(SPFarm.Local.HivePath, strSubdir);
+		}
+	}
 }
 
 namespace Microsoft.SharePoint.WebPartPages
 {
-    /// <summary>Placeholder: the project only names this namespace in using directives.</summary>
-    internal static class WebPartPagesNamespace
-    {
-    }
+	/// <summary>Placeholder: the project only names this namespace in using directives.</summary>
+	internal static class WebPartPagesNamespace
+	{
+	}
 }
 
 namespace Microsoft.SharePoint.Workflow
 {
-    /// <summary>Placeholder: the project only names this namespace in using directives.</summary>
-    internal static class WorkflowNamespace
-    {
-    }
+	/// <summary>Placeholder: the project only names this namespace in using directives.</summary>
+	internal static class WorkflowNamespace
+	{
+	}
 }
