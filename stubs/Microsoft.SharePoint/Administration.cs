@@ -503,6 +503,12 @@ namespace Microsoft.SharePoint.Administration
 			farm.JobDefinitions.Add(this);
 		}
 
+		/// <summary>Removes the job from the farm.</summary>
+		public void Delete()
+		{
+			(Farm ?? SPFarm.Local).JobDefinitions.Remove(this);
+		}
+
 		/// <summary>Runs the job at once.</summary>
 		public void RunNow()
 		{
