@@ -592,9 +592,9 @@ namespace Tordatia.SharePoint.PDFEditor
 		private string GetDocumentUrl(string rootUrl)
 		{
 			// Replace separators by placeholders so they survive URL encoding:
-			string slashEntityString = "$04$49$5A$SLASH";
-			string backslashEntityString = "$03$36$6B$BACKSLASH";
-			string plusEntityString = "$02$25$AC$PLUS";
+			string slashEntityString = "_04_49_5A_SLASH";
+			string backslashEntityString = "_03_36_6B_BACKSLASH";
+			string plusEntityString = "_02_25_AC_PLUS";
 
 			string temp = rootUrl.Replace("/", slashEntityString)
 				.Replace(@"\", backslashEntityString)
