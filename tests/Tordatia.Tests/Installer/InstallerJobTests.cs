@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
 using Microsoft.Deployment.WindowsInstaller;
@@ -70,9 +71,7 @@ namespace Tordatia.Tests.Installer
             string encrypted = new SimpleCryptoHelper().Encrypt("secret");
 
             Assert.NotEqual("secret", encrypted);
-            // ProtectedData.Unprotect(data, null, DataProtectionScope.LocalMachine), from System.Security
-            Type protectedData = Type.GetType("System.Security.Cryptography.ProtectedData, System.Security, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a");
-            byte[] plain = (byte[])protectedData.GetMethod("Unprotect").Invoke(null, new object[] { Convert.FromBase64String(encrypted), null, 1 });
+            byte[] plain = ProtectedData.Unprotect(Convert.FromBase64String(encrypted), null, DataProtectionScope.LocalMachine);
             Assert.Equal("secret", Encoding.UTF8.GetString(plain));
         }
 
