@@ -1,5 +1,6 @@
 // Stand-in for SharePoint 2013's utilities (Microsoft.SharePoint.Utilities) over the in-memory farm, plus one
 // internal type for each namespace the project only names in using directives.
+using System;
 using System.IO;
 using Microsoft.SharePoint.Administration;
 
@@ -12,6 +13,20 @@ namespace Microsoft.SharePoint.Utilities
 		public static string GetGenericSetupPath(string strSubdir)
 		{
 			return Path.Combine(SPFarm.Local.HivePath, strSubdir);
+		}
+
+		/// <summary>Resolves a "~sitecollection/" or "~site/" prefix against the request's site collection or web.</summary>
+		public static string GetServerRelativeUrlFromPrefixedUrl(string url)
+		{
+			if (url.StartsWith("~sitecollection/", StringComparison.OrdinalIgnoreCase))
+			{
+				return UrlPath.Combine(SPContext.Current.Site.Data.ServerRelativeUrl, url.Substring("~sitecollection/".Length));
+			}
+			if (url.StartsWith("~site/", StringComparison.OrdinalIgnoreCase))
+			{
+				return UrlPath.Combine(SPContext.Current.Web.ServerRelativeUrl, url.Substring("~site/".Length));
+			}
+			return url;
 		}
 	}
 }

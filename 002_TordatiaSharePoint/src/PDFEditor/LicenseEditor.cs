@@ -86,7 +86,7 @@ namespace Tordatia.SharePoint.PDFEditor
                 
                 if (returnUrl == null)
                 {
-                    returnUrl = "~sitecollection/";    
+                    returnUrl = SPUtility.GetServerRelativeUrlFromPrefixedUrl("~sitecollection/");    
                 }
 
                 Response.Redirect(returnUrl, false);
@@ -148,7 +148,7 @@ namespace Tordatia.SharePoint.PDFEditor
                     // If no returnUrl was specified, go back to the home page.
                     if (returnUrl == null)
                     {
-                        returnUrl = "~sitecollection/";
+                        returnUrl = SPUtility.GetServerRelativeUrlFromPrefixedUrl("~sitecollection/");
                     }                    
 
                     Response.Redirect(returnUrl, false);

@@ -51,7 +51,7 @@ namespace Tordatia.SharePoint.PDFEditor
         {
             try
             {
-                Response.Redirect("~/LicenseEditor.aspx", false);
+                Response.Redirect("LicenseEditor.aspx", false);
             }
             catch (Exception ex)
             {
@@ -64,7 +64,7 @@ namespace Tordatia.SharePoint.PDFEditor
         {
             licenseTable = new DataTable();
 
-            licenseTable.Columns.Add("", typeof(string));
+            licenseTable.Columns.Add("urlAccessory", typeof(string));
             licenseTable.Columns.Add("ID", typeof(string));
             licenseTable.Columns.Add("ADMIN_LICENSE_AUTHORITY", typeof(string));
             licenseTable.Columns.Add("ADMIN_LICENSE_REMARKS", typeof(string));
@@ -117,7 +117,7 @@ namespace Tordatia.SharePoint.PDFEditor
                 {
                     // Column for the Edit button.
                     BoundField tleColumn = new BoundField();
-                    tleColumn.DataField = "";
+                    tleColumn.DataField = "urlAccessory";
                     tleColumn.HeaderText = string.Empty;
                     tleColumn.SortExpression = "urlAccessory";
                     tleColumn.HtmlEncode = false;

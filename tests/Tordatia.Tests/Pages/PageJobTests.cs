@@ -114,7 +114,11 @@ namespace Tordatia.Tests.Pages
 		public void Job4_LicenseManagerListsTheLicenses()
 		{
 			string page = host.Get(Layouts + "LicenseManager.aspx");
+			Match link = Regex.Match(page, "href=\"(LicenseEditor\\.aspx\\?licenseid=([0-9a-f-]{36}))\"><img[^>]*></a></td><td[^>]*>\\2</td><td[^>]*>127\\.0\\.0\\.1</td>");
+			HttpResponseMessage add = host.PostBack(Layouts + "LicenseManager.aspx", Alice, null, "btnAddLicense=Add license");
 
+			Assert.Contains("value=\"host\"", host.Get(Layouts + link.Groups[1].Value));
+			Assert.Equal(Layouts + "LicenseEditor.aspx", add.Headers.Location.OriginalString);
 			Assert.Contains(string.Format("<td style=\"width:200px;\">127.0.0.1:{0}</td>", host.Port), page);
 			Assert.Contains("<td style=\"width:200px;\">127.0.0.1</td><td style=\"width:200px;\">host</td>", page);
 			Assert.Contains("Sort$ADMIN_LICENSE_AUTHORITY", page);
@@ -132,7 +136,7 @@ namespace Tordatia.Tests.Pages
 			string edit = Layouts + "LicenseEditor.aspx?returnurl=LicenseManager.aspx&licenseid=" + id;
 			host.PostBack(edit, Alice, null, "txtAuthorityOrHost=*.contoso.com", "txtRemarks=Contoso edited", "txtLicense=L/contoso2", "btnSaveTop=Save");
 			string edited = host.Get(edit);
-			HttpResponseMessage deleted = host.PostBack(edit, Alice, null, "btnDeleteTop=Delete");
+			HttpResponseMessage deleted = host.PostBack(Layouts + "LicenseEditor.aspx?licenseid=" + id, Alice, null, "btnDeleteTop=Delete");
 
 			Assert.Equal(HttpStatusCode.Found, added.StatusCode);
 			Assert.Equal(Layouts + "LicenseManager.aspx", added.Headers.Location.OriginalString);
@@ -140,6 +144,7 @@ namespace Tordatia.Tests.Pages
 			Assert.Contains("value=\"Contoso edited\"", edited);
 			Assert.Contains("L/contoso2</textarea>", edited);
 			Assert.Equal(HttpStatusCode.Found, deleted.StatusCode);
+			Assert.Equal("/", deleted.Headers.Location.OriginalString);
 			Assert.DoesNotContain(id, host.Get(Layouts + "LicenseManager.aspx"));
 		}
 	}
