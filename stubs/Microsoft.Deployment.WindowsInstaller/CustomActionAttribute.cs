@@ -7,8 +7,5 @@ namespace Microsoft.Deployment.WindowsInstaller
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class CustomActionAttribute : Attribute
     {
-        public CustomActionAttribute()
-        {
-        }
     }
 }

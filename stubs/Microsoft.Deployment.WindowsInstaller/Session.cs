@@ -11,10 +11,6 @@ namespace Microsoft.Deployment.WindowsInstaller
         private readonly Dictionary<string, string> properties = new Dictionary<string, string>(StringComparer.Ordinal);
         private readonly List<string> log = new List<string>();
 
-        public Session()
-        {
-        }
-
         public Session(IDictionary<string, string> properties)
         {
             foreach (KeyValuePair<string, string> property in properties)

@@ -56,9 +56,15 @@ namespace Microsoft.SharePoint.Administration
 		internal void ReadProperties(XElement element)
 		{
 			Element = element;
+			ReadProperties(element, properties);
+		}
+
+		/// <summary>Reads the element's Property children into the bag.</summary>
+		internal static void ReadProperties(XElement element, Hashtable bag)
+		{
 			foreach (XElement property in element.Elements("Property"))
 			{
-				properties[(string)property.Attribute("key")] = (string)property.Attribute("value");
+				bag[(string)property.Attribute("key")] = (string)property.Attribute("value");
 			}
 		}
 	}
@@ -70,14 +76,13 @@ namespace Microsoft.SharePoint.Administration
 		private XDocument document;
 		private string filePath;
 		private readonly SPServiceCollection services = new SPServiceCollection();
-		private readonly Collection<SPJobDefinition> jobDefinitions = new Collection<SPJobDefinition>();
 		internal readonly List<SPWebApplication> WebApplications = new List<SPWebApplication>();
 
 		private SPFarm()
 		{
 		}
 
-		/// <summary>The loaded farm; loads the farm file named by appSetting FarmFile or SP_FARM_FILE when none is loaded.</summary>
+		/// <summary>The loaded farm; loads the farm file named by appSetting FarmFile when none is loaded.</summary>
 		public static SPFarm Local
 		{
 			get
@@ -91,15 +96,7 @@ namespace Microsoft.SharePoint.Administration
 					string file = ConfigurationManager.AppSettings["FarmFile"];
 					if (!string.IsNullOrEmpty(file))
 					{
-						file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file);
-					}
-					else
-					{
-						file = Environment.GetEnvironmentVariable("SP_FARM_FILE");
-					}
-					if (!string.IsNullOrEmpty(file))
-					{
-						Load(file);
+						Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file));
 					}
 				}
 				return local;
@@ -116,12 +113,6 @@ namespace Microsoft.SharePoint.Administration
 		public SPServiceCollection Services
 		{
 			get { return services; }
-		}
-
-		/// <summary>Timer jobs registered by SPJobDefinition.Update().</summary>
-		public Collection<SPJobDefinition> JobDefinitions
-		{
-			get { return jobDefinitions; }
 		}
 
 		/// <summary>Loads the farm file and makes it the local farm.</summary>
@@ -397,10 +388,6 @@ namespace Microsoft.SharePoint.Administration
 			EnsureSection = 2
 		}
 
-		public SPWebConfigModification()
-		{
-		}
-
 		/// <summary>A modification of the node <paramref name="name"/> under the XPath <paramref name="xpath"/>.</summary>
 		public SPWebConfigModification(string name, string xpath)
 		{
@@ -465,26 +452,13 @@ namespace Microsoft.SharePoint.Administration
 		}
 	}
 
-	/// <summary>A timer job; the stand-in's timer runs it at RunNow() (or when the host runs the farm's jobs).</summary>
+	/// <summary>A timer job; the stand-in's timer runs it at RunNow().</summary>
 	public abstract class SPJobDefinition : SPPersistedObject
 	{
-		private string title;
-
-		protected SPJobDefinition()
-		{
-		}
-
 		protected SPJobDefinition(string name, SPWebApplication webApplication, SPServer server, SPJobLockType lockType)
 		{
 			Name = name;
 			Farm = webApplication != null ? webApplication.Farm : SPFarm.Local;
-		}
-
-		/// <summary>Display title (the name when not set).</summary>
-		public string Title
-		{
-			get { return title ?? Name; }
-			set { title = value; }
 		}
 
 		/// <summary>The job's work.</summary>
@@ -492,21 +466,9 @@ namespace Microsoft.SharePoint.Administration
 		{
 		}
 
-		/// <summary>Registers the job in the farm's JobDefinitions (replacing one of the same name).</summary>
-		public override void Update()
-		{
-			SPFarm farm = Farm ?? SPFarm.Local;
-			foreach (SPJobDefinition job in farm.JobDefinitions.Where(j => j.Name == Name).ToList())
-			{
-				farm.JobDefinitions.Remove(job);
-			}
-			farm.JobDefinitions.Add(this);
-		}
-
-		/// <summary>Removes the job from the farm.</summary>
+		/// <summary>Removes the job from the farm: the stand-in keeps no job between runs.</summary>
 		public void Delete()
 		{
-			(Farm ?? SPFarm.Local).JobDefinitions.Remove(this);
 		}
 
 		/// <summary>Runs the job at once.</summary>

@@ -43,10 +43,7 @@ namespace Microsoft.SharePoint
 			}
 			Library = (bool?)element.Attribute("library") ?? Folder != null;
 			ForceCheckout = (bool?)element.Attribute("forceCheckout") ?? false;
-			foreach (XElement property in element.Elements("Property"))
-			{
-				RootProperties[(string)property.Attribute("key")] = (string)property.Attribute("value");
-			}
+			Administration.SPPersistedObject.ReadProperties(element, RootProperties);
 			foreach (XElement field in element.Elements("Field"))
 			{
 				Fields.Add((string)field.Attribute("type") == "TaxonomyFieldType" ? new TaxonomyField(field) : new SPField(field));
@@ -159,11 +156,6 @@ namespace Microsoft.SharePoint
 			get { return Data.Id; }
 		}
 
-		public string Title
-		{
-			get { return Data.Title; }
-		}
-
 		public bool ForceCheckout
 		{
 			get { return Data.ForceCheckout; }
@@ -226,12 +218,6 @@ namespace Microsoft.SharePoint
 		public SPList this[Guid uniqueID]
 		{
 			get { return Wrap(web.Data.Lists.FirstOrDefault(l => l.Id == uniqueID), uniqueID.ToString()); }
-		}
-
-		/// <summary>The list of that title; ArgumentException when the web has none.</summary>
-		public SPList this[string strListName]
-		{
-			get { return Wrap(web.Data.Lists.FirstOrDefault(l => string.Equals(l.Title, strListName, StringComparison.OrdinalIgnoreCase)), strListName); }
 		}
 
 		internal SPList Wrap(ListData data, string name)
@@ -638,15 +624,10 @@ namespace Microsoft.SharePoint
 			}
 		}
 
-		/// <summary>Property bag: the list's for its root folder, else the folder item's.</summary>
+		/// <summary>Property bag of the list's root folder.</summary>
 		public Hashtable Properties
 		{
-			get { return relative.Length == 0 ? list.RootProperties : list.FindItem(relative).Properties; }
-		}
-
-		/// <summary>Keeps the folder's changes (they live in the in-memory farm).</summary>
-		public void Update()
-		{
+			get { return list.RootProperties; }
 		}
 	}
 
@@ -655,8 +636,6 @@ namespace Microsoft.SharePoint
 	{
 		Invalid = 0,
 		Text = 2,
-		Note = 3,
-		Choice = 6,
 		URL = 11,
 		Computed = 12,
 		User = 20
@@ -700,7 +679,7 @@ namespace Microsoft.SharePoint
 		internal bool AllowMultiple { get; private set; }
 
 		/// <summary>Type of the field's values.</summary>
-		public virtual Type FieldValueType
+		public Type FieldValueType
 		{
 			get
 			{
@@ -804,10 +783,6 @@ namespace Microsoft.SharePoint
 	/// <summary>A lookup value "id;#value".</summary>
 	public class SPFieldLookupValue
 	{
-		public SPFieldLookupValue()
-		{
-		}
-
 		public SPFieldLookupValue(int lookupId, string lookupValue)
 		{
 			LookupId = lookupId;
@@ -856,10 +831,6 @@ namespace Microsoft.SharePoint
 	/// <summary>Several user values "1;#A;#2;#B".</summary>
 	public class SPFieldUserValueCollection : List<SPFieldUserValue>
 	{
-		public SPFieldUserValueCollection()
-		{
-		}
-
 		public SPFieldUserValueCollection(SPWeb web, string fieldValue)
 		{
 			string[] parts = string.IsNullOrEmpty(fieldValue) ? new string[0] : fieldValue.Split(new string[] { ";#" }, StringSplitOptions.None);
@@ -878,24 +849,12 @@ namespace Microsoft.SharePoint
 	/// <summary>A hyperlink value "url, description".</summary>
 	public class SPFieldUrlValue
 	{
-		public SPFieldUrlValue()
-		{
-		}
-
 		public SPFieldUrlValue(string fieldValue)
 		{
 			int separator = fieldValue.IndexOf(", ", StringComparison.Ordinal);
 			Url = separator < 0 ? fieldValue : fieldValue.Substring(0, separator);
-			Description = separator < 0 ? null : fieldValue.Substring(separator + 2);
 		}
 
 		public string Url { get; set; }
-
-		public string Description { get; set; }
-
-		public override string ToString()
-		{
-			return Description == null ? Url : Url + ", " + Description;
-		}
 	}
 }

@@ -3,7 +3,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Web;
 using System.Xml.Linq;
@@ -146,12 +145,11 @@ namespace Microsoft.SharePoint
 	{
 		internal const string SystemLogin = "SHAREPOINT\\system";
 
-		internal SPUser(int id, string loginName, string name, string email, bool addItems)
+		internal SPUser(int id, string loginName, string name, bool addItems)
 		{
 			ID = id;
 			LoginName = loginName;
 			Name = name;
-			Email = email;
 			AddItems = addItems;
 		}
 
@@ -160,8 +158,6 @@ namespace Microsoft.SharePoint
 		public string LoginName { get; private set; }
 
 		public string Name { get; private set; }
-
-		public string Email { get; private set; }
 
 		/// <summary>Token to open a site as this user.</summary>
 		public SPUserToken UserToken
@@ -287,9 +283,9 @@ namespace Microsoft.SharePoint
 			Features = new SPFeatureCollection(element);
 			foreach (XElement user in element.Elements("User"))
 			{
-				Users.Add(new SPUser((int)user.Attribute("id"), (string)user.Attribute("login"), (string)user.Attribute("name") ?? (string)user.Attribute("login"), (string)user.Attribute("email"), (bool?)user.Attribute("addItems") ?? false));
+				Users.Add(new SPUser((int)user.Attribute("id"), (string)user.Attribute("login"), (string)user.Attribute("name") ?? (string)user.Attribute("login"), (bool?)user.Attribute("addItems") ?? false));
 			}
-			SystemUser = new SPUser(1073741823, SPUser.SystemLogin, "System Account", null, true);
+			SystemUser = new SPUser(1073741823, SPUser.SystemLogin, "System Account", true);
 			RootWeb = new WebData(this, null, element.Element("Web") ?? new XElement("Web", new XAttribute("url", ServerRelativeUrl)), folder);
 		}
 
@@ -324,7 +320,7 @@ namespace Microsoft.SharePoint
 			SPUser user = FindUser(login);
 			if (user == null)
 			{
-				user = new SPUser(Users.Count == 0 ? 1 : Users.Max(u => u.ID) + 1, login, login.Substring(login.LastIndexOfAny(new char[] { '\\', '|' }) + 1), null, false);
+				user = new SPUser(Users.Count == 0 ? 1 : Users.Max(u => u.ID) + 1, login, login.Substring(login.LastIndexOfAny(new char[] { '\\', '|' }) + 1), false);
 				Users.Add(user);
 			}
 			return user;
@@ -362,10 +358,7 @@ namespace Microsoft.SharePoint
 			Parent = parent;
 			ServerRelativeUrl = UrlPath.Trim((string)element.Attribute("url"));
 			Anonymous = (bool?)element.Attribute("anonymous") ?? false;
-			foreach (XElement property in element.Elements("Property"))
-			{
-				AllProperties[(string)property.Attribute("key")] = (string)property.Attribute("value");
-			}
+			SPPersistedObject.ReadProperties(element, AllProperties);
 			foreach (XElement list in element.Elements("List"))
 			{
 				Lists.Add(new ListData(this, list, folder));
@@ -530,11 +523,6 @@ namespace Microsoft.SharePoint
 		public SPListCollection Lists { get; private set; }
 
 		public SPFileCollection Files { get; private set; }
-
-		/// <summary>Keeps the web's changes (they live in the in-memory farm).</summary>
-		public void Update()
-		{
-		}
 
 		/// <summary>The site user of that login, added to the site when missing.</summary>
 		public SPUser EnsureUser(string logonName)

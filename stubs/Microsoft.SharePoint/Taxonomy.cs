@@ -21,11 +21,6 @@ namespace Microsoft.SharePoint.Taxonomy
 			get { return AllowMultiple; }
 		}
 
-		public override Type FieldValueType
-		{
-			get { return AllowMultipleValues ? typeof(TaxonomyFieldValueCollection) : typeof(TaxonomyFieldValue); }
-		}
-
 		/// <summary>Stores the term in the item (kept by the item's Update()).</summary>
 		public void SetFieldValue(SPListItem item, TaxonomyFieldValue taxValue)
 		{
@@ -51,10 +46,6 @@ namespace Microsoft.SharePoint.Taxonomy
 	/// <summary>A term of a taxonomy field: "Label|TermGuid".</summary>
 	public class TaxonomyFieldValue
 	{
-		public TaxonomyFieldValue()
-		{
-		}
-
 		/// <summary>Parses "Label|TermGuid".</summary>
 		public TaxonomyFieldValue(string fieldValue)
 		{
@@ -76,10 +67,6 @@ namespace Microsoft.SharePoint.Taxonomy
 	/// <summary>Terms of a multi-value taxonomy field: "Label|TermGuid;Label|TermGuid".</summary>
 	public class TaxonomyFieldValueCollection : List<TaxonomyFieldValue>
 	{
-		public TaxonomyFieldValueCollection()
-		{
-		}
-
 		public TaxonomyFieldValueCollection(string fieldValue)
 		{
 			AddRange(fieldValue.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(v => new TaxonomyFieldValue(v)));

@@ -15,16 +15,12 @@ namespace Microsoft.SharePoint.Utilities
 			return Path.Combine(SPFarm.Local.HivePath, strSubdir);
 		}
 
-		/// <summary>Resolves a "~sitecollection/" or "~site/" prefix against the request's site collection or web.</summary>
+		/// <summary>Resolves a "~sitecollection/" prefix against the request's site collection.</summary>
 		public static string GetServerRelativeUrlFromPrefixedUrl(string url)
 		{
 			if (url.StartsWith("~sitecollection/", StringComparison.OrdinalIgnoreCase))
 			{
 				return UrlPath.Combine(SPContext.Current.Site.Data.ServerRelativeUrl, url.Substring("~sitecollection/".Length));
-			}
-			if (url.StartsWith("~site/", StringComparison.OrdinalIgnoreCase))
-			{
-				return UrlPath.Combine(SPContext.Current.Web.ServerRelativeUrl, url.Substring("~site/".Length));
 			}
 			return url;
 		}

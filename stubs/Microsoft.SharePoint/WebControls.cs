@@ -16,12 +16,6 @@ namespace Microsoft.SharePoint.WebControls
 			get { return SPContext.Current.Web; }
 		}
 
-		/// <summary>The site collection of the request.</summary>
-		public new SPSite Site
-		{
-			get { return SPContext.Current.Site; }
-		}
-
 		/// <summary>Whether anonymous users may open the page.</summary>
 		protected virtual bool AllowAnonymousAccess
 		{
