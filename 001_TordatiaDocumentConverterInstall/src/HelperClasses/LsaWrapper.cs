@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
+using System.Security.Principal;
 using System.Text;
 
 namespace Tordatia.DocumentConverter.Installer.CustomActions.HelperClasses
@@ -45,15 +46,6 @@ namespace Tordatia.DocumentConverter.Installer.CustomActions.HelperClasses
 
         [DllImport("advapi32.dll")]
         private static extern int LsaNtStatusToWinError(uint status);
-
-        [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        private static extern bool LookupAccountName(string systemName, string accountName, byte[] sid, ref int cbSid, StringBuilder referencedDomainName, ref int cchReferencedDomainName, out int use);
-
-        [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        private static extern bool ConvertSidToStringSid(byte[] sid, out IntPtr stringSid);
-
-        [DllImport("kernel32.dll")]
-        private static extern IntPtr LocalFree(IntPtr memory);
         #endregion
 
         private IntPtr policyHandle;
@@ -85,19 +77,7 @@ namespace Tordatia.DocumentConverter.Installer.CustomActions.HelperClasses
         /// </summary>
         public string GetSid(string account)
         {
-            IntPtr stringSid;
-            if (!ConvertSidToStringSid(LookupSid(account), out stringSid))
-            {
-                throw new Win32Exception(Marshal.GetLastWin32Error());
-            }
-            try
-            {
-                return Marshal.PtrToStringUni(stringSid);
-            }
-            finally
-            {
-                LocalFree(stringSid);
-            }
+            return new NTAccount(account).Translate(typeof(SecurityIdentifier)).Value;
         }
 
         /// <summary>
@@ -114,16 +94,10 @@ namespace Tordatia.DocumentConverter.Installer.CustomActions.HelperClasses
 
         private static byte[] LookupSid(string account)
         {
-            byte[] sid = new byte[256];
-            int sidSize = sid.Length;
-            StringBuilder domain = new StringBuilder(256);
-            int domainSize = domain.Capacity;
-            int use;
-            if (!LookupAccountName(null, account, sid, ref sidSize, domain, ref domainSize, out use))
-            {
-                throw new Win32Exception(Marshal.GetLastWin32Error());
-            }
-            return sid;
+            SecurityIdentifier sid = (SecurityIdentifier)new NTAccount(account).Translate(typeof(SecurityIdentifier));
+            byte[] binary = new byte[sid.BinaryLength];
+            sid.GetBinaryForm(binary, 0);
+            return binary;
         }
 
         private static void CheckStatus(uint status)

@@ -8,12 +8,7 @@ namespace Tordatia.Win32.PInvoke
     /// </summary>
     public enum LogonTypes
     {
-        Interactive = 2,
-        Network = 3,
-        Batch = 4,
-        Service = 5,
-        NetworkCleartext = 8,
-        NewCredentials = 9
+        Network = 3
     }
 
     /// <summary>
@@ -21,9 +16,7 @@ namespace Tordatia.Win32.PInvoke
     /// </summary>
     public enum LogonProviders
     {
-        Default = 0,
-        WinNT40 = 2,
-        WinNT50 = 3
+        Default = 0
     }
 
     /// <summary>
