@@ -1,4 +1,3 @@
-using System;
 using Microsoft.SharePoint;
 
 namespace Tordatia.SharePoint.Configuration

@@ -50,15 +50,11 @@ namespace Tordatia.SharePoint.Configuration
 		}
 
 		/// <summary>
-		/// Adds a level nearer than the ones before it (and a child of the last of them).
+		/// Adds a level nearer than the ones before it.
 		/// </summary>
 		/// <param name="bag">PropertyBag of the level</param>
 		protected void AddBag(IPropertyBag bag)
 		{
-			if (bags.Count > 0)
-			{
-				bags[bags.Count - 1].Children.Add(bag);
-			}
 			bags.Add(bag);
 		}
 

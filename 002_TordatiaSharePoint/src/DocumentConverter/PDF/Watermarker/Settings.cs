@@ -4,7 +4,7 @@ namespace Tordatia.SharePoint.DocumentConverter.PDF.Watermarker
 {
 	/// <summary>
 	/// A watermark that the converter stamps on the documents of a list: its type (one of the watermark type
-	/// names: text, image, a file-based watermark whose content may be a .pdf, rtf) and its content.
+	/// names Text, Image, File (content may be a .pdf) or Rtf; any other name turns the watermark off) and its content.
 	/// </summary>
 	[XmlType("Watermark")]
 	public class Settings
