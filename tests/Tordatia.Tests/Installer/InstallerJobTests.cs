@@ -6,7 +6,6 @@ using System.Xml;
 using Microsoft.Deployment.WindowsInstaller;
 using Tordatia.DocumentConverter.Installer.CustomActions;
 using Tordatia.Security;
-using Tordatia.Utilities;
 using Xunit;
 using static Tordatia.Tests.Installer.InstallerTestData;
 

@@ -30,11 +30,7 @@ namespace Tordatia.Tests.Pages
 
 		private static T As<T>(string login, Func<SPWeb, T> action)
 		{
-			using (SPSite site = new SPSite("http://127.0.0.1:80/", new SPSite("http://127.0.0.1:80/").RootWeb.EnsureUser(login).UserToken))
-			using (SPWeb web = site.OpenWeb())
-			{
-				return action(web);
-			}
+			return Settings.SettingsFarm.As(login, action, "http://127.0.0.1:80/");
 		}
 
 		[Theory]

@@ -1,4 +1,3 @@
-using System;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Taxonomy;
 using Tordatia.SharePoint.Configuration;
