@@ -10,6 +10,8 @@ using System.Configuration;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Xml;
 using System.Xml.Linq;
 
@@ -452,13 +454,46 @@ namespace Microsoft.SharePoint.Administration
 		}
 	}
 
-	/// <summary>A timer job; the stand-in's timer runs it at RunNow().</summary>
+	/// <summary>Marks a field that the configuration database stores with its object.</summary>
+	[AttributeUsage(AttributeTargets.Field)]
+	public sealed class PersistedAttribute : Attribute
+	{
+	}
+
+	/// <summary>A timer job; the stand-in's timer runs it at RunNow(), loaded from what Update() saved.</summary>
 	public abstract class SPJobDefinition : SPPersistedObject
 	{
+		private readonly Dictionary<FieldInfo, byte[]> saved = new Dictionary<FieldInfo, byte[]>();
+
+		/// <summary>Used when the timer service loads the job from the configuration database.</summary>
+		protected SPJobDefinition()
+		{
+		}
+
 		protected SPJobDefinition(string name, SPWebApplication webApplication, SPServer server, SPJobLockType lockType)
 		{
 			Name = name;
 			Farm = webApplication != null ? webApplication.Farm : SPFarm.Local;
+		}
+
+		/// <summary>Saves the job as the configuration database does: its [Persisted] fields, serialized.</summary>
+		public override void Update()
+		{
+			saved.Clear();
+			for (Type type = GetType(); type != typeof(SPJobDefinition); type = type.BaseType)
+			{
+				foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+				{
+					if (field.IsDefined(typeof(PersistedAttribute), false))
+					{
+						using (MemoryStream stream = new MemoryStream())
+						{
+							new BinaryFormatter().Serialize(stream, field.GetValue(this));
+							saved[field] = stream.ToArray();
+						}
+					}
+				}
+			}
 		}
 
 		/// <summary>The job's work.</summary>
@@ -471,10 +506,17 @@ namespace Microsoft.SharePoint.Administration
 		{
 		}
 
-		/// <summary>Runs the job at once.</summary>
+		/// <summary>Runs the job at once, as the timer service does: a new instance filled from what Update() saved.</summary>
 		public void RunNow()
 		{
-			Execute(Guid.Empty);
+			SPJobDefinition loaded = (SPJobDefinition)Activator.CreateInstance(GetType(), true);
+			loaded.Name = Name;
+			loaded.Farm = Farm;
+			foreach (KeyValuePair<FieldInfo, byte[]> entry in saved)
+			{
+				entry.Key.SetValue(loaded, new BinaryFormatter().Deserialize(new MemoryStream(entry.Value)));
+			}
+			loaded.Execute(Guid.Empty);
 		}
 	}
 }

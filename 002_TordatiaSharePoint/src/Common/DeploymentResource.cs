@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 
 namespace Tordatia.SharePoint.Common
@@ -5,6 +6,7 @@ namespace Tordatia.SharePoint.Common
     /// <summary>
     /// A file of the feature that the deployment job puts in place.
     /// </summary>
+    [Serializable]
     public class DeploymentResource
     {
         /// <summary>

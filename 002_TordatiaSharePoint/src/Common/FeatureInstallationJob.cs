@@ -8,7 +8,15 @@ namespace Tordatia.SharePoint.Common
     /// </summary>
     public class FeatureInstallationJob : SPJobDefinition
     {
+        [Persisted]
         private DeploymentResource[] resources;
+
+        /// <summary>
+        /// Initializes a new instance of the FeatureInstallationJob class (used when the timer service loads the job).
+        /// </summary>
+        public FeatureInstallationJob()
+        {
+        }
 
         /// <summary>
         /// Initializes a new instance of the FeatureInstallationJob class.

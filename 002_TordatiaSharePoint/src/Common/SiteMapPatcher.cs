@@ -70,7 +70,7 @@ namespace Tordatia.SharePoint.Common
                     XmlNodeList xmlNodeList = xmlNode.SelectNodes(xpath2);
                     foreach (XmlNode item2 in xmlNodeList)
                     {
-                        xmlNode.RemoveChild(item2);
+                        item2.ParentNode.RemoveChild(item2);
                     }
 
                     xmlNode.AppendChild(xmlDocument.ImportNode(item, true));

@@ -76,10 +76,10 @@ namespace Tordatia.SharePoint.Common
 
         private static void ApplyConfigFile(XmlDocument sourceDocument, XmlDocument targetDocument, string fileName)
         {
-            XmlNodeList childNodes = sourceDocument.DocumentElement.ChildNodes;
+            XmlNodeList childNodes = sourceDocument.DocumentElement.SelectNodes("*");
             XmlNamespaceManager xmlNamespaceManager = new XmlNamespaceManager(targetDocument.NameTable);
             xmlNamespaceManager.AddNamespace("config", "http://schemas.microsoft.com/.NetConfiguration/v2.0");
-            if (targetDocument.SelectSingleNode("/configuration/configSections") == null)
+            if (targetDocument.DocumentElement["configSections"] == null)
             {
                 XmlNode xmlNode = targetDocument.SelectSingleNode("/configuration");
                 if (xmlNode == null)
@@ -87,7 +87,7 @@ namespace Tordatia.SharePoint.Common
                     throw new InvalidDataException(SPResource.GetString("DocumentNotValid", new object[2] { fileName, "/configuration" }));
                 }
 
-                XmlElement xmlElement = (XmlElement)xmlNode.AppendChild(targetDocument.CreateElement("configSections"));
+                XmlElement xmlElement = (XmlElement)xmlNode.PrependChild(targetDocument.CreateElement("configSections", "Tordatia.SharePoint.DeploymentWorker"));
                 XmlAttribute xmlAttribute = targetDocument.CreateAttribute("xmlns");
                 xmlAttribute.Value = "Tordatia.SharePoint.DeploymentWorker";
                 xmlElement.Attributes.Append(xmlAttribute);
@@ -179,9 +179,9 @@ namespace Tordatia.SharePoint.Common
                                 XmlNode xmlElement6 = targetDocument.SelectSingleNode(value4);
                                 if (xmlElement6 != null && xmlElement6.NodeType == XmlNodeType.Element)
                                 {
-                                    foreach (XmlNode item in xmlNode6.ChildNodes)
+                                    foreach (XmlNode item in xmlNode6.SelectNodes("*"))
                                     {
-                                        XmlNode xmlNode7 = xmlElement6.SelectSingleNode(item.Name);
+                                        XmlNode xmlNode7 = xmlElement6.SelectSingleNode(item.Name) ?? xmlElement6.AppendChild(targetDocument.CreateElement(item.Name));
                                         foreach (XmlAttribute attribute in item.Attributes)
                                         {
                                             SetAttributeValue(targetDocument, xmlNode7, attribute.Name, attribute.Value);
