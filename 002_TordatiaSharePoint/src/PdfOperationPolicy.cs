@@ -153,7 +153,11 @@ sealed class PdfOperationPolicy
         if (ShouldApplyToUser())
         {
             string fileExt = fullName.LastIndexOf(".") > 0 ? fullName.Substring(fullName.LastIndexOf(".") + 1).ToLower() : string.Empty;
-            OutputFormat format = (OutputFormat)System.Enum.Parse(typeof(OutputFormat), fileExt, true);
+            OutputFormat format;
+            if (!System.Enum.TryParse(fileExt, true, out format))
+            {
+                return false;
+            }
             return (IsWatermarkApplicable() && IsWatermarkFormat(format)) || (IsSecurityApplicable() && IsSecurityFormat(format));
         }
         return false;

@@ -31,7 +31,8 @@ namespace Tordatia.SharePoint.PDFEditor
 				{
 					pageUrl = page.Request.Url.ToString();
 
-					lblErrorMessage = page.Master.FindControl("PlaceHolderMain").FindControl("lblTopErrorMessage") as Label;
+					Control placeHolderMain = page.Master.FindControl("PlaceHolderMain") ?? page.Master;
+					lblErrorMessage = placeHolderMain.FindControl("lblTopErrorMessage") as Label;
 					unhandledErrorMessage = ResourceManager.GetResourceString(Constants.RESOURCE_TORDATIA_GENERAL_ERROR);
 
 					if (lblErrorMessage != null)
@@ -39,7 +40,7 @@ namespace Tordatia.SharePoint.PDFEditor
 						lblErrorMessage.Text = unhandledErrorMessage + StringResolver.ResolveString(-1162466087);
 					}
 
-					Panel pnlContentPanel = page.Master.FindControl("PlaceHolderMain").FindControl("pnlContentPanel") as Panel;
+					Panel pnlContentPanel = placeHolderMain.FindControl("pnlContentPanel") as Panel;
 
 					if (pnlContentPanel != null)
 					{
@@ -49,7 +50,7 @@ namespace Tordatia.SharePoint.PDFEditor
 						}
 					}
 
-					Panel pnlErrorContainer = page.Master.FindControl("PlaceHolderMain").FindControl("pnlErrorContainer") as Panel;
+					Panel pnlErrorContainer = placeHolderMain.FindControl("pnlErrorContainer") as Panel;
 
 					if (pnlErrorContainer != null)
 					{

@@ -135,6 +135,10 @@ namespace Tordatia.SharePoint.PDFEditor
 					completefolderPath = web.Url + Constants.URL_PATH_SEPARATOR + inputFolderPath;
 				}
 			}
+			else
+			{
+				completefolderPath = inputFolderPath;
+			}
 			
 			return completefolderPath;
 		}

@@ -76,6 +76,7 @@ namespace Tordatia.Tests.Pages
 		[InlineData("Shared Documents/Output/Report.PDF", "Shared Documents/Output", "Report.pdf")]
 		[InlineData("/Shared Documents%2FOutput/%FILENAME%", "Shared Documents/Output", "%FILENAME%.pdf")]
 		[InlineData(null, "Shared Documents", "Output.pdf")]
+		[InlineData("http://127.0.0.1:80/Shared Documents/Output/Report.pdf", "Shared Documents/Output", "Report.pdf")]
 		public void DestinationIsAFolderAndAPdfName(string destination, string folderUrl, string fileName)
 		{
 			Load();

@@ -10,8 +10,8 @@ namespace Tordatia.Tests.Settings
 {
     /// <summary>
     /// A small farm file for the settings tests: site /sites/docs (alice, bob) whose sub web holds the library
-    /// Documents with Contract.pdf (Topic: several terms, Category: one), and site /sites/other whose library
-    /// holds Copy.pdf (Topic: one term, Category: several).
+    /// Documents with Contract.pdf (Topic: several terms, Category: one, Region: a term), and site /sites/other whose
+    /// library holds Copy.pdf (Topic: one term, Category: several, Region: text).
     /// </summary>
     internal static class SettingsFarm
     {
@@ -34,7 +34,7 @@ namespace Tordatia.Tests.Settings
                         new XElement("Web", new XAttribute("url", "/sites/docs/sub"), props("web"),
                             List(ListId, "docs", "Contract.pdf", true, props("list"), Value("Title", "Contract"), Value("Owner", "1;#Alice"),
                                 Value("Topic", "Legal|0b1e0000-0000-0000-0000-000000000001;Finance|0b1e0000-0000-0000-0000-000000000002"),
-                                Value("Category", "HR|0b1e0000-0000-0000-0000-000000000003"))))),
+                                Value("Category", "HR|0b1e0000-0000-0000-0000-000000000003"), Value("Region", "EMEA|0b1e0000-0000-0000-0000-000000000004"))))),
                     Site("/sites/other", new XElement("Web", new XAttribute("url", "/sites/other"), List(OtherListId, "other", "Copy.pdf", false)))));
             foreach (string folder in new string[] { "docs", "other" })
             {
@@ -98,6 +98,7 @@ namespace Tordatia.Tests.Settings
                 new XAttribute("folder", folder), new XAttribute("library", true), content.OfType<XElement[]>(),
                 Field("Title", "Text", false), Field("Owner", "User", true),
                 Field("Topic", "TaxonomyFieldType", multipleTopics), Field("Category", "TaxonomyFieldType", !multipleTopics),
+                Field("Region", multipleTopics ? "TaxonomyFieldType" : "Text", false),
                 new XElement("Item", new XAttribute("id", 1), new XAttribute("file", file), content.OfType<XElement>()));
         }
 

@@ -88,6 +88,7 @@ namespace Tordatia.Tests.Settings
             Load(Enabled, "list|PDFCONVERTER_WATERMARK_OPEN_SETTINGS|" + Watermark("Text", "DRAFT"), "list|PDFCONVERTER_WATERMARK_OPEN_FORMATS|docx, TXT");
             Assert.False(PolicyApplies(Alice));
             Assert.True(PolicyApplies(Alice, "Contract.docx"));
+            Assert.False(PolicyApplies(Alice, "Notes.txt"));
         }
 
         [Theory]
@@ -113,6 +114,12 @@ namespace Tordatia.Tests.Settings
             Assert.IsType<TaxonomyFieldValue>(copy["Topic"]);
             Assert.Equal("HR", Assert.Single((TaxonomyFieldValueCollection)copy["Category"]).Label);
             Assert.Equal(string.Empty, TaxonomyFieldHelper.GetTaxonomyValues(null));
+            Assert.Null(copy["Region"]);
+
+            // no terms left in the source's multi-value field: the single-value copy keeps its term
+            As(Alice, web => { SPListItem source = web.Lists[ListId].GetItemById(1); source["Topic"] = ";"; source.Update(); return source; });
+            TaxonomyFieldHelper.CopyTaxonomyFields(WebUrl, ListId, 1, OtherUrl, OtherListId, 1);
+            Assert.Equal("Legal", As(Alice, web => TaxonomyFieldHelper.GetTaxonomyValues(web.Lists[OtherListId].GetItemById(1)["Topic"]), OtherUrl));
         }
 
         private static string Filter(string field, string value)

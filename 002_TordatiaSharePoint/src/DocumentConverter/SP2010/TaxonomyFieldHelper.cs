@@ -79,9 +79,9 @@ namespace Tordatia.SharePoint.DocumentConverter.SP2010
 
 			foreach (SPField field in sourceItem.Fields)
 			{
-				if (field is TaxonomyField && sourceItem[field.InternalName] != null && destinationItem.Fields.ContainsField(field.InternalName))
+				if (field is TaxonomyField && sourceItem[field.InternalName] != null && destinationItem.Fields.ContainsField(field.InternalName) && destinationItem.Fields.GetField(field.InternalName) is TaxonomyField)
 				{
-					TaxonomyField destinationField = destinationItem.Fields[field.Title] as TaxonomyField;
+					TaxonomyField destinationField = destinationItem.Fields.GetField(field.InternalName) as TaxonomyField;
 					object sourceValue = sourceItem[field.InternalName];
 
 					if (sourceValue is TaxonomyFieldValueCollection)
@@ -92,7 +92,7 @@ namespace Tordatia.SharePoint.DocumentConverter.SP2010
 						{
 							destinationField.SetFieldValue(destinationItem, values);
 						}
-						else
+						else if (values.Count > 0)
 						{
 							destinationField.SetFieldValue(destinationItem, values[0]);
 						}
