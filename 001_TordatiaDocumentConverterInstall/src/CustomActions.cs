@@ -661,6 +661,7 @@ namespace Tordatia.DocumentConverter.Installer.CustomActions
                         Thread.Sleep(5000);
                     }
 
+                    pdfService.Close();
                     loopCnt--;
                 } while (!serviceStarted && loopCnt > 0);
 
@@ -889,6 +890,7 @@ namespace Tordatia.DocumentConverter.Installer.CustomActions
             try
             {
                 string productName = (string)session["ProductName"];
+                Environment.SetEnvironmentVariable("InstallerInstalled", "", EnvironmentVariableTarget.Machine);
                 callExternalAction(session, "CheckIfInstallerIsInstalled", productName, 90000);
                 session["INSTALLERINSTALLED"] = Convert.ToString(Environment.GetEnvironmentVariable("InstallerInstalled", EnvironmentVariableTarget.Machine));
             }
@@ -1164,6 +1166,7 @@ namespace Tordatia.DocumentConverter.Installer.CustomActions
                         session["ISOFFICESVERSIONSUPPORTED"] = "Yes";
                         try
                         {
+                            Environment.SetEnvironmentVariable("Click2RunOfficeInstalled", "", EnvironmentVariableTarget.Machine);
                             callExternalAction(session, "CheckIfCTROfficeIsInstalled", string.Empty, 90000);
                             session["Click2RunOfficeInstalled"] = Environment.GetEnvironmentVariable("Click2RunOfficeInstalled", EnvironmentVariableTarget.Machine);
 
@@ -1389,7 +1392,7 @@ namespace Tordatia.DocumentConverter.Installer.CustomActions
                             Log(session, string.Format("External action '{0}' process exited after timeout.", action));
                         }
 
-                        strError = Convert.ToString(Environment.GetEnvironmentVariable("ExternalActionError-" + action, EnvironmentVariableTarget.Machine));
+                        strError = isExit ? Convert.ToString(Environment.GetEnvironmentVariable("ExternalActionError-" + action, EnvironmentVariableTarget.Machine)) : string.Format("External action '{0}' did not exit within {1} ms.", action, timeout);
                         strWarning = Convert.ToString(Environment.GetEnvironmentVariable("ExternalActionWarning-" + action, EnvironmentVariableTarget.Machine));
                         strWarningStackTrace = Convert.ToString(Environment.GetEnvironmentVariable("ExternalActionWarningStackTrace-" + action, EnvironmentVariableTarget.Machine));
 
@@ -1601,6 +1604,7 @@ namespace Tordatia.DocumentConverter.Installer.CustomActions
         {
             try
             {
+                Environment.SetEnvironmentVariable("WSPAlreadyExists", "", EnvironmentVariableTarget.Machine);
                 callExternalAction(session, "DetectAlreadyExistingWSP", string.Empty, 90000);
 
                 session["WSPALREADYEXISTS"] = Environment.GetEnvironmentVariable("WSPAlreadyExists", EnvironmentVariableTarget.Machine);
