@@ -13,7 +13,7 @@ using Tordatia.SharePoint.PDFEditor;
 namespace Tordatia.Tests.Pages
 {
 	/// <summary>
-	/// Starts the site host (002_TordatiaSharePoint/SiteHost/sitehost.sh) on a free port of 127.0.0.1 over the
+	/// Starts the site host (Tordatia.SharePoint.PDFEditorPro/SiteHost/sitehost.sh) on a free port of 127.0.0.1 over the
 	/// pages farm, with the assemblies of the test's own output folder, and stops it at the end.
 	/// </summary>
 	public sealed class SiteHostFixture : IDisposable
@@ -113,7 +113,7 @@ namespace Tordatia.Tests.Pages
 			{
 				root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
 			}
-			ProcessStartInfo start = new ProcessStartInfo("bash", "\"" + string.Join("\" \"", new string[] { Path.Combine(root, "002_TordatiaSharePoint", "SiteHost", "sitehost.sh") }.Concat(args)) + "\"")
+			ProcessStartInfo start = new ProcessStartInfo("bash", "\"" + string.Join("\" \"", new string[] { Path.Combine(root, "Tordatia.SharePoint.PDFEditorPro", "SiteHost", "sitehost.sh") }.Concat(args)) + "\"")
 			{
 				UseShellExecute = false,
 				RedirectStandardOutput = true,
