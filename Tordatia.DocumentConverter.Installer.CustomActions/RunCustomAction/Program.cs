@@ -1,4 +1,4 @@
-// Example: plays Windows Installer's part for one custom action of part 001.
+// Example: plays Windows Installer's part for one custom action of the installer.
 //   mono RunCustomAction.exe ACTION [NAME=VALUE]...
 // creates a session with the given properties, calls the [CustomAction] method named ACTION on CustomActions
 // (found by reflection, as Windows Installer finds it in the custom-action assembly), and prints the result,

@@ -1,11 +1,11 @@
 #!/bin/bash
-# Site host (example): serves the SharePoint application pages of part 002 with Mono's ASP.NET
+# Site host (example): serves the solution's SharePoint application pages with Mono's ASP.NET
 # (fastcgi-mono-server4 behind nginx) on 127.0.0.1, over the stand-in farm of a farm file.
 #
 #   sitehost.sh start PORT FARMFILE [SITEDIR]   builds SITEDIR and serves it on 127.0.0.1:PORT
 #   sitehost.sh stop [SITEDIR]                  stops the processes started for SITEDIR (by their pid files)
 #
-# SITEDIR defaults to SiteHost/site beside this script. The assemblies come from building the 002 project,
+# SITEDIR defaults to SiteHost/site beside this script. The assemblies come from building its project,
 # or from the folder named by SITEHOST_BIN. The farm file's folder is copied to SITEDIR/farm at each start and
 # the host works on that copy (the stand-in writes saved files and farm changes back to disk).
 set -e

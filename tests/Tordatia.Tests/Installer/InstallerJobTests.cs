@@ -12,12 +12,12 @@ using static Tordatia.Tests.Installer.InstallerTestData;
 namespace Tordatia.Tests.Installer
 {
     /// <summary>
-    /// One test per job of part 001 (JOBS.md), each through CustomActions with the stand-in session.
+    /// One test per custom action job of the installer, each through CustomActions with the stand-in session.
     /// </summary>
     public class InstallerJobTests
     {
         [Fact]
-        public void Job1_SilentInstallParametersBecomeInstallerProperties()
+        public void SilentInstallParametersBecomeInstallerProperties()
         {
             Session session = Run(CustomActions.SetEnvironmentVariablesForSilentInstaller, ActionResult.Success,
                 "ProductName=Tordatia PDF Converter for SharePoint", @"USERNAME=CORP\svc-conv", "PASSWORD=secret",
@@ -37,7 +37,7 @@ namespace Tordatia.Tests.Installer
         }
 
         [Fact]
-        public void Job2_InstallFolderAndEarlyProperties()
+        public void InstallFolderAndEarlyProperties()
         {
             // www.google.com is 127.0.0.1 here (.ci/run): no internet
             Session session = Run(CustomActions.SetAppDirToTargetDir, ActionResult.Success,
@@ -50,7 +50,7 @@ namespace Tordatia.Tests.Installer
         }
 
         [Fact]
-        public void Job3_ValidationMapsTheLicenseStatusToItsMessage()
+        public void ValidationMapsTheLicenseStatusToItsMessage()
         {
             // Install_SP of the service product skips the account and SharePoint checks and reaches the licence
             Session session = Run(CustomActions.ValidateParamsForSilentInstaller, ActionResult.Failure, Helper,
@@ -63,7 +63,7 @@ namespace Tordatia.Tests.Installer
         }
 
         [Fact]
-        public void Job4_EncryptedPasswordIsReadableOnThisMachineOnly()
+        public void EncryptedPasswordIsReadableOnThisMachineOnly()
         {
             // CheckIfUserExists itself needs System.DirectoryServices.AccountManagement (not in Mono); the
             // encrypted password it hands on is DPAPI with machine scope, so the service installer can read it.
@@ -75,7 +75,7 @@ namespace Tordatia.Tests.Installer
         }
 
         [Fact]
-        public void Job5_ServiceConfigGetsServerNameAndInfoPathMode()
+        public void ServiceConfigGetsServerNameAndInfoPathMode()
         {
             string appDir = ServiceConfig("True");
             Run(CustomActions.SetServerNameInServiceConfig, ActionResult.Success, "APPDIR=" + appDir);
@@ -91,7 +91,7 @@ namespace Tordatia.Tests.Installer
         }
 
         [Fact]
-        public void Job6_LicenseFileIsCheckedAgainstTheProductAndImported()
+        public void LicenseFileIsCheckedAgainstTheProductAndImported()
         {
             HelperCalls();
             string license = LicenseFile(License(ProductName, "2099-12-31", true));
@@ -105,7 +105,7 @@ namespace Tordatia.Tests.Installer
         }
 
         [Fact]
-        public void Job7_OfficeIsDetectedFromTheRegistry()
+        public void OfficeIsDetectedFromTheRegistry()
         {
             HelperCalls();
             OfficeInstalled("16.0");
@@ -117,7 +117,7 @@ namespace Tordatia.Tests.Installer
         }
 
         [Fact]
-        public void Job8_PrinterStepsReachTheWindowsSpooler()
+        public void PrinterStepsReachTheWindowsSpooler()
         {
             Session session = Run(CustomActions.UninstallPostscriptPrinter, ActionResult.Success, "PRINTER_NAME=Tordatia PDF");
 
@@ -127,7 +127,7 @@ namespace Tordatia.Tests.Installer
         }
 
         [Fact]
-        public void Job9_ServiceChecksAnswerNoWithoutTheServiceControlManager()
+        public void ServiceChecksAnswerNoWithoutTheServiceControlManager()
         {
             Session session = Run(CustomActions.CheckIfSharePointTimerServiceRunning, ActionResult.Success, "SP2013VERSION=15.0.4569.1000");
 
@@ -136,7 +136,7 @@ namespace Tordatia.Tests.Installer
         }
 
         [Fact]
-        public void Job10_HelperProgramInstallsTheWspOfTheSharePointVersion()
+        public void HelperProgramInstallsTheWspOfTheSharePointVersion()
         {
             HelperCalls();
             Run(CustomActions.InstallPDFConverterWSP, ActionResult.Success, Helper, "SP2013VERSION=15.0",
@@ -147,7 +147,7 @@ namespace Tordatia.Tests.Installer
         }
 
         [Fact]
-        public void Job11_SystemProfileDesktopFoldersAreCreated()
+        public void SystemProfileDesktopFoldersAreCreated()
         {
             string windowsFolder = Dir + "Windows";
             Run(CustomActions.InstallCPUSpecificDependencies, ActionResult.Success, "VersionNT=603", "VersionNT64=603", "WindowsFolder=" + windowsFolder);
@@ -157,7 +157,7 @@ namespace Tordatia.Tests.Installer
         }
 
         [Fact]
-        public void Job12_SilentInstallLogsInsteadOfShowingMessages()
+        public void SilentInstallLogsInsteadOfShowingMessages()
         {
             Session session = Run(CustomActions.UninstallPDFConverterWSP, ActionResult.Success, "AI_TORDATIA.DOCUMENTCONVERTER.INSTALLER=" + Dir + "missing.exe", "SP2010VERSION=14.0");
 

@@ -15,7 +15,7 @@ namespace Tordatia.Tests.Installer
     /// </summary>
     public class InstallerRuleTests
     {
-        // DOMAIN\user: Job1
+        // DOMAIN\user: SilentInstallParametersBecomeInstallerProperties
         [Theory]
         [InlineData("svc-conv@corp.example", "svc-conv", "corp.example")]
         [InlineData("svc-conv", "svc-conv", "")]
@@ -60,7 +60,7 @@ namespace Tordatia.Tests.Installer
             Assert.Contains("ERROR: " + error, Log(session));
         }
 
-        // Tampered (Corrupt): Job6; expired: Job3
+        // Tampered (Corrupt): LicenseFileIsCheckedAgainstTheProductAndImported; expired: ValidationMapsTheLicenseStatusToItsMessage
         [Theory]
         [InlineData("not a licence", LicenseStatuses.InvalidXML)]
         [InlineData("<Licence><Owner>Example Ltd</Owner></Licence>", LicenseStatuses.Invalid)]

@@ -9,7 +9,7 @@ using static Tordatia.Tests.Pages.PagesFarm;
 namespace Tordatia.Tests.Pages
 {
 	/// <summary>
-	/// One test per page job of part 002 (JOBS.md 1-5), over HTTP against the site host.
+	/// One test per page job (open, save, submit, License Manager, License Editor), over HTTP against the site host.
 	/// </summary>
 	public class PageJobTests : IClassFixture<SiteHostFixture>
 	{
@@ -27,7 +27,7 @@ namespace Tordatia.Tests.Pages
 		}
 
 		[Fact]
-		public void Job1_OpenPdfForEditing()
+		public void OpenPdfForEditing()
 		{
 			string page = host.Get(Edit(Contract), Alice);
 
@@ -45,7 +45,7 @@ namespace Tordatia.Tests.Pages
 		[InlineData("EditPDF.aspx?ListId=" + "d0c50000-0000-0000-0000-000000000003&ItemId=1", null, "only opens documents of a document library")]
 		[InlineData("EditPDF.aspx?ListId=" + "d0c50000-0000-0000-0000-000000000001&ItemId=3", null, "Files of type '.txt' cannot be edited")]
 		[InlineData("EditPDF.aspx?ListId=" + "d0c50000-0000-0000-0000-000000000001&ItemId=1", "Mozilla/4.0 (compatible; MSIE 8.0; Windows NT 6.1)", "Internet Explorer is not supported")]
-		public void Job1_RefusesWithAMessageOnThePage(string page, string agent, string message)
+		public void RefusesWithAMessageOnThePage(string page, string agent, string message)
 		{
 			string body = host.Get(Layouts + page, Alice, agent);
 
@@ -54,7 +54,7 @@ namespace Tordatia.Tests.Pages
 		}
 
 		[Fact]
-		public void Job1_RefusesWhenTheFeatureIsNotActivated()
+		public void RefusesWhenTheFeatureIsNotActivated()
 		{
 			HttpResponseMessage response = host.Send("/sites/other" + Edit(1, OtherId.ToString()), Alice);
 
@@ -65,7 +65,7 @@ namespace Tordatia.Tests.Pages
 		[Theory]
 		[InlineData(Bob, Contract, "You do not have the permission to change this document")]
 		[InlineData(Alice, Locked, "is checked out by CONTOSO\\\\bob since")]
-		public void Job1_OpensReadOnlyWithAMessage(string user, int item, string message)
+		public void OpensReadOnlyWithAMessage(string user, int item, string message)
 		{
 			string page = host.Get(Edit(item), user);
 
@@ -74,7 +74,7 @@ namespace Tordatia.Tests.Pages
 		}
 
 		[Fact]
-		public void Job2_SaveReplacesTheFileWhenTheStampIsCurrent()
+		public void SaveReplacesTheFileWhenTheStampIsCurrent()
 		{
 			byte[] edited = Encoding.ASCII.GetBytes("%PDF-1.4 edited");
 
@@ -89,7 +89,7 @@ namespace Tordatia.Tests.Pages
 		}
 
 		[Fact]
-		public void Job3_SubmitWritesTheFilledFormToItsDestination()
+		public void SubmitWritesTheFilledFormToItsDestination()
 		{
 			HttpResponseMessage response = host.PostBack(Edit(Contract), Alice, Encoding.ASCII.GetBytes("%PDF-1.4 filled"), "Command=SubmitPDFForm");
 
@@ -102,7 +102,7 @@ namespace Tordatia.Tests.Pages
 		[InlineData(Bob, Contract, "You do not have the permission to add documents to the destination folder.")]
 		[InlineData(Alice, Long, "The final destination path is too long.")]
 		[InlineData(Alice, Self, "The destination of the submitted form would overwrite the source document. Please notify your administrator.")]
-		public void Job3_SubmitAnswersErrorHeaders(string user, int item, string error)
+		public void SubmitAnswersErrorHeaders(string user, int item, string error)
 		{
 			HttpResponseMessage response = host.PostBack(Edit(item), user, Encoding.ASCII.GetBytes("%PDF-1.4 filled"), "Command=SubmitPDFForm");
 
@@ -111,7 +111,7 @@ namespace Tordatia.Tests.Pages
 		}
 
 		[Fact]
-		public void Job4_LicenseManagerListsTheLicenses()
+		public void LicenseManagerListsTheLicenses()
 		{
 			string page = host.Get(Layouts + "LicenseManager.aspx");
 			Match link = Regex.Match(page, "href=\"(LicenseEditor\\.aspx\\?licenseid=([0-9a-f-]{36}))\"><img[^>]*></a></td><td[^>]*>\\2</td><td[^>]*>127\\.0\\.0\\.1</td>");
@@ -127,7 +127,7 @@ namespace Tordatia.Tests.Pages
 		}
 
 		[Fact]
-		public void Job5_LicenseEditorAddsEditsAndDeletesALicense()
+		public void LicenseEditorAddsEditsAndDeletesALicense()
 		{
 			string add = Layouts + "LicenseEditor.aspx?returnurl=LicenseManager.aspx";
 			HttpResponseMessage added = host.PostBack(add, Alice, null, "txtAuthorityOrHost=*.contoso.com", "txtRemarks=Contoso", "txtLicense=L/contoso", "btnSaveTop=Save");

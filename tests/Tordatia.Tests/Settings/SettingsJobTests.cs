@@ -10,12 +10,12 @@ using static Tordatia.Tests.Settings.SettingsFarm;
 namespace Tordatia.Tests.Settings
 {
     /// <summary>
-    /// Jobs 8 and 9 of part 002 and the policy part of job 1, through the classes the pages call, over a farm file.
+    /// Taxonomy values, settings and the policy part of opening a PDF, through the classes the pages call, over a farm file.
     /// </summary>
     public class SettingsJobTests
     {
         [Fact]
-        public void Job1_AnEnabledWatermarkMakesTheEditorReadOnly()
+        public void AnEnabledWatermarkMakesTheEditorReadOnly()
         {
             Load("list|PDFCONVERTER_WATERMARK_OPEN_ENABLED|True", "list|PDFCONVERTER_WATERMARK_OPEN_SETTINGS|" + Watermark("Text", "DRAFT"));
             Assert.True(PolicyApplies(Alice));
@@ -25,7 +25,7 @@ namespace Tordatia.Tests.Settings
         }
 
         [Fact]
-        public void Job8_TaxonomyValuesAreCopiedAcrossSiteCollections()
+        public void TaxonomyValuesAreCopiedAcrossSiteCollections()
         {
             Load();
             TaxonomyFieldHelper.CopyTaxonomyFields(WebUrl + "/Shared Documents/Contract.pdf", OtherUrl + "/Shared Documents/Copy.pdf");
@@ -36,7 +36,7 @@ namespace Tordatia.Tests.Settings
         }
 
         [Fact]
-        public void Job9_FarmWebApplicationAndWebSettingsDriveThePages()
+        public void FarmWebApplicationAndWebSettingsDriveThePages()
         {
             Load("farm|PDFCONVERTER_SP_SAVE_DISABLE_CHECKOUT|true", "webapp|PDFCONVERTER_SP_DECORATOR|a", "web|PDFCONVERTER_SP_SKIP_METADATA_FIELDS|Topic;Owner");
             HttpContext.Current = new HttpContext(new HttpRequest("EditPDF.aspx", WebUrl + "/_layouts/15/Tordatia/EditPDF.aspx", string.Empty), new HttpResponse(TextWriter.Null));
