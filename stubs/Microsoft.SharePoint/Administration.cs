@@ -520,19 +520,3 @@ namespace Microsoft.SharePoint.Administration
 		}
 	}
 }
-
-namespace Microsoft.SharePoint.Administration.Health
-{
-	/// <summary>Placeholder: the project only names this namespace in using directives.</summary>
-	internal static class HealthNamespace
-	{
-	}
-}
-
-namespace Microsoft.SharePoint.Administration.Claims
-{
-	/// <summary>Placeholder: the project only names this namespace in using directives.</summary>
-	internal static class ClaimsNamespace
-	{
-	}
-}

@@ -1,5 +1,4 @@
-// Stand-in for SharePoint 2013's utilities (Microsoft.SharePoint.Utilities) over the in-memory farm, plus one
-// internal type for each namespace the project only names in using directives.
+// Stand-in for SharePoint 2013's utilities (Microsoft.SharePoint.Utilities) over the in-memory farm.
 using System;
 using System.IO;
 using Microsoft.SharePoint.Administration;
@@ -24,21 +23,5 @@ namespace Microsoft.SharePoint.Utilities
 			}
 			return url;
 		}
-	}
-}
-
-namespace Microsoft.SharePoint.WebPartPages
-{
-	/// <summary>Placeholder: the project only names this namespace in using directives.</summary>
-	internal static class WebPartPagesNamespace
-	{
-	}
-}
-
-namespace Microsoft.SharePoint.Workflow
-{
-	/// <summary>Placeholder: the project only names this namespace in using directives.</summary>
-	internal static class WorkflowNamespace
-	{
 	}
 }

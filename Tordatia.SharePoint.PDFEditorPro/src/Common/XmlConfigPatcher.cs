@@ -1,22 +1,11 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Text;
-using System.Data;
 using System.IO;
 
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Taxonomy;
 using Microsoft.SharePoint.Administration;
-using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Administration.Health;
-using Microsoft.SharePoint.WebPartPages;
-using Microsoft.SharePoint.WebControls;
-using System.Web.UI.WebControls;
-using Tordatia.SharePoint.Common;
 using Tordatia.SharePoint.Diagnostics;
-using System.IO.Compression;
-using Microsoft.SharePoint.Administration.Claims;
 using System.Xml;
 
 namespace Tordatia.SharePoint.Common

@@ -1,19 +1,6 @@
 using System.Collections.Generic;
-using System.Data;
 using System.IO;
-
-using Microsoft.SharePoint;
-using Microsoft.SharePoint.Taxonomy;
 using Microsoft.SharePoint.Administration;
-using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Administration.Health;
-using Microsoft.SharePoint.WebPartPages;
-using Microsoft.SharePoint.WebControls;
-using System.Web.UI.WebControls;
-using Tordatia.SharePoint.Common;
-using Tordatia.SharePoint.Diagnostics;
-using System.IO.Compression;
-using Microsoft.SharePoint.Administration.Claims;
 
 namespace Tordatia.SharePoint.Common
 {

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Microsoft.SharePoint;
-using Microsoft.SharePoint.Administration;
 
 namespace Tordatia.SharePoint.Configuration
 {

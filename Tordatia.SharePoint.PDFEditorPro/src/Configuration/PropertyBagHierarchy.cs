@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using Microsoft.SharePoint;
-using Microsoft.SharePoint.Administration;
 
 namespace Tordatia.SharePoint.Configuration
 {

@@ -2,14 +2,10 @@ using System;
 using System.Collections.Generic;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Utilities;
 using System.Web;
 using System.IO;
 using System.Threading;
 using System.Web.UI.WebControls;
-using Tordatia.SharePoint.DocumentConverter;
-using Tordatia.SharePoint.DocumentConverter.PDF;
-using Tordatia.SharePoint.DocumentConverter.PDF.Events;
 using Tordatia.SharePoint.Diagnostics;
 using System.Security.Cryptography;
 

@@ -2,7 +2,6 @@ using System;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using Microsoft.SharePoint.WebControls;
-using Microsoft.SharePoint;
 using Tordatia.SharePoint.Diagnostics;
 
 namespace Tordatia.SharePoint.PDFEditor

@@ -5,7 +5,6 @@ using System.Security.Principal;
 using Tordatia.SharePoint.Common;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using Microsoft.SharePoint.Utilities;
 using Tordatia.SharePoint.Diagnostics;
 
 namespace Tordatia.SharePoint.PDFEditor

@@ -1,7 +1,4 @@
-using System.Security.Permissions;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Utilities;
-using Microsoft.SharePoint.Workflow;
 using Tordatia.SharePoint.Diagnostics;
 using System.Security.Principal;
 

@@ -1,14 +1,7 @@
 using System;
 using System.Reflection;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Administration;
-using Microsoft.SharePoint.Taxonomy;
-using Microsoft.SharePoint.WebControls;
-using System.Xml.XPath;
-using System.Xml.Xsl;
 using Tordatia.SharePoint.Diagnostics;
-using Microsoft.SharePoint.Administration.Claims;
-using System.Security.Principal;
 using Microsoft.SharePoint.Utilities;
 
 namespace Tordatia.SharePoint.PDFEditor

@@ -1,15 +1,9 @@
 using System;
 using System.Data;
 using System.Reflection;
-using Microsoft.SharePoint.Administration;
-using Microsoft.SharePoint.WebControls;
-using Microsoft.SharePoint.Administration.Claims;
-using System.Security.Permissions;
 using Tordatia.SharePoint.Diagnostics;
 using Tordatia.SharePoint.Common;
-using Microsoft.SharePoint;
 using System.Web.UI.WebControls;
-using System.Security.Principal;
 
 namespace Tordatia.SharePoint.PDFEditor
 {

@@ -1,7 +1,4 @@
 using System.Collections.Generic;
-using Microsoft.SharePoint.Administration;
-using System.Security.Principal;
-using Microsoft.SharePoint;
 
 namespace Tordatia.SharePoint.PDFEditor
 {

@@ -4,7 +4,6 @@ using System.Xml;
 using System.Xml.Serialization;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using Microsoft.SharePoint.Administration.Claims;
 
 
 namespace Tordatia.SharePoint.PDFEditor

@@ -1,8 +1,6 @@
-using System;
 using System.Web;
 using System.Reflection;
 using System.IO;
-using Microsoft.SharePoint;
 
 
 namespace Tordatia.SharePoint.PDFEditor
