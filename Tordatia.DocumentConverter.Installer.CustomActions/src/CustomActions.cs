@@ -118,7 +118,7 @@ namespace Tordatia.DocumentConverter.Installer.CustomActions
 
             try
             {
-                string pdfServerName = (string)session["PDFSERVERNAME"];
+                string pdfServerName = session["PDFSERVERNAME"];
                 Environment.SetEnvironmentVariable("PDFSERVERNAME", pdfServerName, EnvironmentVariableTarget.Machine);
             }
             catch (Exception e)
@@ -136,7 +136,6 @@ namespace Tordatia.DocumentConverter.Installer.CustomActions
         {
             try
             {
-                string targetDir = (string)session["TARGETDIR"];
                 session["APPDIR"] = session["TARGETDIR"];
                 if (!String.IsNullOrEmpty(session["APPDIR"]))
                 {
@@ -176,11 +175,11 @@ namespace Tordatia.DocumentConverter.Installer.CustomActions
                     session["INSTALLGHOSTSCRIPT"] = "No";
                 }
 
-                if ((string)session["ProductName"] == "Tordatia PDF Converter for SharePoint")
+                if (session["ProductName"] == "Tordatia PDF Converter for SharePoint")
                 {
                     if (!String.IsNullOrEmpty(session["INSTALLATION_TYPE"]))
                     {
-                        string installationType = (string)session["INSTALLATION_TYPE"];
+                        string installationType = session["INSTALLATION_TYPE"];
                         if (string.Compare(installationType.Trim(), "all", StringComparison.InvariantCultureIgnoreCase) == 0)
                         {
                             session["INSTALLATIONTYPE"] = "Install_All";
@@ -236,7 +235,7 @@ namespace Tordatia.DocumentConverter.Installer.CustomActions
                 // For USER_NAME and DOMAIN_NAME
                 if (!String.IsNullOrEmpty(session["USERNAME"]) && session["USER_NAME"] != "n.a.")
                 {
-                    string userName = (string)session["USERNAME"];
+                    string userName = session["USERNAME"];
                     string domainName = string.Empty;
 
                     // Let's use UPN or NETBIOS
@@ -275,11 +274,11 @@ namespace Tordatia.DocumentConverter.Installer.CustomActions
                     session["GRANTLOGONASASERVICERIGHT"] = "Yes";
                 }
 
-                if ((string)session["ProductName"] == "Tordatia PDF Converter for SharePoint")
+                if (session["ProductName"] == "Tordatia PDF Converter for SharePoint")
                 {
                     if (!String.IsNullOrEmpty(session["INSTALLATION_TYPE"]))
                     {
-                        string installationType = (string)session["INSTALLATION_TYPE"];
+                        string installationType = session["INSTALLATION_TYPE"];
                         if (string.Compare(installationType.Trim(), "all", StringComparison.InvariantCultureIgnoreCase) == 0)
                         {
                             session["INSTALLATIONTYPE"] = "Install_All";
@@ -324,7 +323,7 @@ namespace Tordatia.DocumentConverter.Installer.CustomActions
 
                 if (!String.IsNullOrEmpty(session["INFOPATH_CONVERTER"]))
                 {
-                    string infopathConverter = (string)session["INFOPATH_CONVERTER"];
+                    string infopathConverter = session["INFOPATH_CONVERTER"];
                     if (string.Compare(infopathConverter.Trim(), "latest", StringComparison.InvariantCultureIgnoreCase) == 0)
                     {
                         session["USENATIVEPRINTENGINEFORINFOPATH"] = "Yes";
@@ -369,7 +368,7 @@ namespace Tordatia.DocumentConverter.Installer.CustomActions
         {
             try
             {
-                if ((string)session["INSTALLATIONTYPE"] != "Install_SP")
+                if (session["INSTALLATIONTYPE"] != "Install_SP")
                 {
                     if (String.IsNullOrEmpty(session["USER_NAME"]) || session["USER_NAME"] == "n.a.")
                     {
@@ -392,7 +391,7 @@ namespace Tordatia.DocumentConverter.Installer.CustomActions
                     throw new Exception("A version of this software is already installed. Please uninstall it and try again.");
                 }
 
-                if ((string)session["ProductName"] == "Tordatia PDF Converter for SharePoint")
+                if (session["ProductName"] == "Tordatia PDF Converter for SharePoint")
                 {
                     if (String.IsNullOrEmpty(session["INSTALLATIONTYPE"]))
                     {
@@ -411,12 +410,12 @@ namespace Tordatia.DocumentConverter.Installer.CustomActions
                             throw new Exception("SharePoint is not installed on the server.");
                         }
                     }
-                    if ((string)session["INSTALLATIONTYPE"] != "Install_SP")
+                    if (session["INSTALLATIONTYPE"] != "Install_SP")
                     {
                         CheckIfServiceIsInstalled(session);
                     }
 
-                    if ((string)session["INSTALLATIONTYPE"] == "Install_SP")
+                    if (session["INSTALLATIONTYPE"] == "Install_SP")
                     {
                         CheckIfServiceExists(session);
                         if (session["PDFSERVICERUNNING"] == "No")
@@ -435,7 +434,7 @@ namespace Tordatia.DocumentConverter.Installer.CustomActions
                     throw new Exception("An old version of the The Tordatia Document Converter appears to be installed on this system. Please uninstall it and re-run setup.");
                 }
 
-                if ((string)session["INSTALLATIONTYPE"] != "Install_SP")
+                if (session["INSTALLATIONTYPE"] != "Install_SP")
                 {
                     CheckIfUserExists(session);
                     if (!String.IsNullOrEmpty(session["USER_VALIDATION_ERROR"]) || session["AI_USER_EXISTS"] == "No")
@@ -457,7 +456,7 @@ namespace Tordatia.DocumentConverter.Installer.CustomActions
                 }
 
                 // Only if the INSTALLATIONTYPE <> Install_PDF
-                if ((string)session["ProductName"] == "Tordatia PDF Converter for SharePoint" && (string)session["INSTALLATIONTYPE"] != "Install_PDF")
+                if (session["ProductName"] == "Tordatia PDF Converter for SharePoint" && session["INSTALLATIONTYPE"] != "Install_PDF")
                 {
                     SharePointAdminAccessCheck(session);
                     if (session["ISSPADMIN"] == "No")
@@ -666,10 +665,10 @@ namespace Tordatia.DocumentConverter.Installer.CustomActions
                 Log(session, "Starting installation of Postscript Printer.");
 
                 string postscriptOutputPath = System.IO.Path.GetTempPath() + "tordatia.ps";
-                postscriptOutputPath = postscriptOutputPath.ToLower().Replace(Environment.UserName.ToLower(), (string)session["USER_NAME"]);
+                postscriptOutputPath = postscriptOutputPath.ToLower().Replace(Environment.UserName.ToLower(), session["USER_NAME"]);
 
-                string printerINFPath = (string)session["PRINTER_INF_PATH"];
-                string printerName = (string)session["PRINTER_NAME"];
+                string printerINFPath = session["PRINTER_INF_PATH"];
+                string printerName = session["PRINTER_NAME"];
 
                 //Getting postscript driver certificate path file
                 string certificateFilePath = printerINFPath.Substring(0, printerINFPath.LastIndexOf("\\")) + "\\Certificate.cer";
@@ -722,7 +721,7 @@ namespace Tordatia.DocumentConverter.Installer.CustomActions
         {
             try
             {
-                string printerName = (string)session["PRINTER_NAME"];
+                string printerName = session["PRINTER_NAME"];
                 Log(session, "printerName: " + printerName);
                 Log(session, "Uninstalling printer.");
 
@@ -746,7 +745,7 @@ namespace Tordatia.DocumentConverter.Installer.CustomActions
             try
             {
                 const string serviceName = "DocumentConverterService";
-                string machineName = (string)session["PDFSERVERNAME"];
+                string machineName = session["PDFSERVERNAME"];
 
                 if (!string.IsNullOrEmpty(machineName))
                 {
@@ -780,11 +779,11 @@ namespace Tordatia.DocumentConverter.Installer.CustomActions
         {
             try
             {
-                string sp2007Ver = (string)session["SP2007VERSION"];
-                string sp2010Ver = (string)session["SP2010VERSION"];
-                string sp2013Ver = (string)session["SP2013VERSION"];
-                string sp2016Ver = (string)session["SP2016VERSION"];
-                string sp2019Ver = (string)session["SP2019VERSION"];
+                string sp2007Ver = session["SP2007VERSION"];
+                string sp2010Ver = session["SP2010VERSION"];
+                string sp2013Ver = session["SP2013VERSION"];
+                string sp2016Ver = session["SP2016VERSION"];
+                string sp2019Ver = session["SP2019VERSION"];
 
                 string timerServiceName = string.Empty;
                 if (!String.IsNullOrEmpty(sp2007Ver))
@@ -887,10 +886,10 @@ namespace Tordatia.DocumentConverter.Installer.CustomActions
         {
             try
             {
-                string productName = (string)session["ProductName"];
+                string productName = session["ProductName"];
                 Environment.SetEnvironmentVariable("InstallerInstalled", "", EnvironmentVariableTarget.Machine);
                 callExternalAction(session, "CheckIfInstallerIsInstalled", productName, 90000);
-                session["INSTALLERINSTALLED"] = Convert.ToString(Environment.GetEnvironmentVariable("InstallerInstalled", EnvironmentVariableTarget.Machine));
+                session["INSTALLERINSTALLED"] = Environment.GetEnvironmentVariable("InstallerInstalled", EnvironmentVariableTarget.Machine);
             }
             catch (Exception ex)
             {
@@ -921,7 +920,7 @@ namespace Tordatia.DocumentConverter.Installer.CustomActions
                     }
                 }
 
-                String serviceConfigFilePath = (string)session["APPDIR"] + "Tordatia.DocumentConverter.Service.exe.config";
+                String serviceConfigFilePath = session["APPDIR"] + "Tordatia.DocumentConverter.Service.exe.config";
                 String xPath = "configuration/system.serviceModel/services/service/host/baseAddresses/add";
                 String baseAddress = "http://" + machineName + ":41734/Tordatia.DocumentConverter.WebService/";
 
@@ -975,11 +974,11 @@ namespace Tordatia.DocumentConverter.Installer.CustomActions
             try
             {
                 // Apply config changes
-                string useNativePrintEngine = (string)session["USENATIVEPRINTENGINEFORINFOPATH"];
+                string useNativePrintEngine = session["USENATIVEPRINTENGINEFORINFOPATH"];
                 bool useNative = (useNativePrintEngine == "Yes");
 
                 // Get Application Folder
-                string serviceConfigFilePath = (string)session["APPDIR"] + "Tordatia.DocumentConverter.Service.exe.config";
+                string serviceConfigFilePath = session["APPDIR"] + "Tordatia.DocumentConverter.Service.exe.config";
                 bool restartRequired = false;
 
                 int retryCnt = 3;
@@ -1069,10 +1068,10 @@ namespace Tordatia.DocumentConverter.Installer.CustomActions
                 session["LICENSESTATUS"] = "";
 
                 // Get Temp folder
-                string tempFolder = (string)session["TempFolder"];
+                string tempFolder = session["TempFolder"];
 
                 // Get License file path
-                string licenseFilePath = (string)session["LICENSE_FILEPATH"];
+                string licenseFilePath = session["LICENSE_FILEPATH"];
 
                 // Check if file exist
                 if (File.Exists(licenseFilePath))
@@ -1128,11 +1127,8 @@ namespace Tordatia.DocumentConverter.Installer.CustomActions
         {
             try
             {
-                // Get Temp folder
-                string tempFolder = (string)session["TempFolder"];
-
                 // Get License file path
-                string licenseFilePath = (string)session["LICENSE_FILEPATH"];
+                string licenseFilePath = session["LICENSE_FILEPATH"];
 
                 // Check if file exist
                 if (File.Exists(licenseFilePath))
@@ -1231,7 +1227,7 @@ namespace Tordatia.DocumentConverter.Installer.CustomActions
 
                 if (session["ISOFFICEINSTALLED"] == "Yes")
                 {
-                    Boolean officeRunOnce = MSOfficeInfo.CheckIfMSOfficeIsRunOnce(getSIDByAccountName((string)session["USER_NAME"]));
+                    Boolean officeRunOnce = MSOfficeInfo.CheckIfMSOfficeIsRunOnce(getSIDByAccountName(session["USER_NAME"]));
                     if (officeRunOnce)
                         session["ISOFFICERUNONCE"] = "Yes";
                 }
@@ -1260,20 +1256,20 @@ namespace Tordatia.DocumentConverter.Installer.CustomActions
                 }
                 else
                 {
-                    string sp2007Ver = (string)session["SP2007VERSION"];
-                    string sp2010Ver = (string)session["SP2010VERSION"];
-                    string sp2013Ver = (string)session["SP2013VERSION"];
-                    string sp2016Ver = (string)session["SP2016VERSION"];
-                    string sp2019Ver = (string)session["SP2019VERSION"];
+                    string sp2007Ver = session["SP2007VERSION"];
+                    string sp2010Ver = session["SP2010VERSION"];
+                    string sp2013Ver = session["SP2013VERSION"];
+                    string sp2016Ver = session["SP2016VERSION"];
+                    string sp2019Ver = session["SP2019VERSION"];
 
                     string programFilesDir = "";
                     if (String.IsNullOrEmpty(session["VersionNT64"]))
                     {
-                        programFilesDir = (string)session["ProgramFilesFolder"];
+                        programFilesDir = session["ProgramFilesFolder"];
                     }
                     else
                     {
-                        programFilesDir = (string)session["ProgramFiles64Folder"];
+                        programFilesDir = session["ProgramFiles64Folder"];
                     }
 
                     string psconfigui = "Common Files\\Microsoft Shared\\Web Server Extensions\\";
@@ -1390,9 +1386,9 @@ namespace Tordatia.DocumentConverter.Installer.CustomActions
                             Log(session, string.Format("External action '{0}' process exited after timeout.", action));
                         }
 
-                        strError = isExit ? Convert.ToString(Environment.GetEnvironmentVariable("ExternalActionError-" + action, EnvironmentVariableTarget.Machine)) : string.Format("External action '{0}' did not exit within {1} ms.", action, timeout);
-                        strWarning = Convert.ToString(Environment.GetEnvironmentVariable("ExternalActionWarning-" + action, EnvironmentVariableTarget.Machine));
-                        strWarningStackTrace = Convert.ToString(Environment.GetEnvironmentVariable("ExternalActionWarningStackTrace-" + action, EnvironmentVariableTarget.Machine));
+                        strError = isExit ? Environment.GetEnvironmentVariable("ExternalActionError-" + action, EnvironmentVariableTarget.Machine) : string.Format("External action '{0}' did not exit within {1} ms.", action, timeout);
+                        strWarning = Environment.GetEnvironmentVariable("ExternalActionWarning-" + action, EnvironmentVariableTarget.Machine);
+                        strWarningStackTrace = Environment.GetEnvironmentVariable("ExternalActionWarningStackTrace-" + action, EnvironmentVariableTarget.Machine);
 
                         retryCnt = 0;
                     }
@@ -1495,7 +1491,7 @@ namespace Tordatia.DocumentConverter.Installer.CustomActions
 
                 callExternalAction(session, "SharePointAdminAccessCheck", string.Empty, 90000);
 
-                string isAdmin = Convert.ToString(Environment.GetEnvironmentVariable("IsSPAdmin", EnvironmentVariableTarget.Machine));
+                string isAdmin = Environment.GetEnvironmentVariable("IsSPAdmin", EnvironmentVariableTarget.Machine);
                 if (Convert.ToBoolean(isAdmin))
                 {
                     session["ISSPADMIN"] = "Yes";
@@ -1638,7 +1634,7 @@ namespace Tordatia.DocumentConverter.Installer.CustomActions
                 session["CENTRALADMINURL"] = "";
                 Environment.SetEnvironmentVariable("CentralAdminUrl", "", EnvironmentVariableTarget.Machine);
                 callExternalAction(session, "GetCentralAdminUrl", "", 90000);
-                session["CENTRALADMINURL"] = Convert.ToString(Environment.GetEnvironmentVariable("CentralAdminUrl", EnvironmentVariableTarget.Machine));
+                session["CENTRALADMINURL"] = Environment.GetEnvironmentVariable("CentralAdminUrl", EnvironmentVariableTarget.Machine);
             }
             catch (Exception e)
             {
@@ -1678,7 +1674,7 @@ namespace Tordatia.DocumentConverter.Installer.CustomActions
 
                 result = callExternalAction(session, "DetectIfSharePoint2019OrNewer", "", 90000);
 
-                string sp2019VersionFlag = Convert.ToString(Environment.GetEnvironmentVariable("SP2019VERSION", EnvironmentVariableTarget.Machine));
+                string sp2019VersionFlag = Environment.GetEnvironmentVariable("SP2019VERSION", EnvironmentVariableTarget.Machine);
 
                 Log(session, "SP2019VERSION=" + sp2019VersionFlag);
 
@@ -1728,33 +1724,33 @@ namespace Tordatia.DocumentConverter.Installer.CustomActions
             string wspLicensePath = string.Empty;
             string wspWorkflowManageerPath = string.Empty;
 
-            string sp2007Ver = (string)session["SP2007VERSION"];
-            string sp2010Ver = (string)session["SP2010VERSION"];
-            string sp2013Ver = (string)session["SP2013VERSION"];
-            string sp2016Ver = (string)session["SP2016VERSION"];
-            string sp2019Ver = (string)session["SP2019VERSION"];
+            string sp2007Ver = session["SP2007VERSION"];
+            string sp2010Ver = session["SP2010VERSION"];
+            string sp2013Ver = session["SP2013VERSION"];
+            string sp2016Ver = session["SP2016VERSION"];
+            string sp2019Ver = session["SP2019VERSION"];
 
             if (!String.IsNullOrEmpty(sp2007Ver))
             {
-                wspPDFPath = (string)session["AI_TORDATIA.PDFCONVERTER.WSP"];
-                wspLicensePath = (string)session["AI_TORDATIA.LICENSING.WSP"];
+                wspPDFPath = session["AI_TORDATIA.PDFCONVERTER.WSP"];
+                wspLicensePath = session["AI_TORDATIA.LICENSING.WSP"];
             }
             else if (!String.IsNullOrEmpty(sp2010Ver))
             {
-                wspPDFPath = (string)session["AI_TORDATIA.PDFCONVERTER.SP2010.WSP"];
-                wspLicensePath = (string)session["AI_TORDATIA.LICENSING.WSP"];
+                wspPDFPath = session["AI_TORDATIA.PDFCONVERTER.SP2010.WSP"];
+                wspLicensePath = session["AI_TORDATIA.LICENSING.WSP"];
             }
             else if (!String.IsNullOrEmpty(sp2013Ver) || !String.IsNullOrEmpty(sp2016Ver))
             {
                 wspPDFPath = session["AI_TORDATIA.PDFCONVERTER.SP2013.WSP"];
-                wspLicensePath = (string)session["AI_TORDATIA.LICENSING.SP2013.WSP"];
-                wspWorkflowManageerPath = (string)session["AI_TORDATIA.PDFCONVERTER.WORKFLOWMANAGE"];
+                wspLicensePath = session["AI_TORDATIA.LICENSING.SP2013.WSP"];
+                wspWorkflowManageerPath = session["AI_TORDATIA.PDFCONVERTER.WORKFLOWMANAGE"];
             }
             else if (!String.IsNullOrEmpty(sp2019Ver))
             {
                 wspPDFPath = session["AI_TORDATIA.PDFCONVERTER.SP2019.WSP"];
-                wspLicensePath = (string)session["AI_TORDATIA.LICENSING.SP2013.WSP"];
-                wspWorkflowManageerPath = (string)session["AI_TORDATIA.PDFCONVERTER.WORKFLOWMANAGE"];
+                wspLicensePath = session["AI_TORDATIA.LICENSING.SP2013.WSP"];
+                wspWorkflowManageerPath = session["AI_TORDATIA.PDFCONVERTER.WORKFLOWMANAGE"];
             }
 
             switch (wSPType)
@@ -1776,11 +1772,11 @@ namespace Tordatia.DocumentConverter.Installer.CustomActions
             string wspLicenseName = string.Empty;
             string wspWorkfowName = string.Empty;
 
-            string sp2007Ver = (string)session["SP2007VERSION"];
-            string sp2010Ver = (string)session["SP2010VERSION"];
-            string sp2013Ver = (string)session["SP2013VERSION"];
-            string sp2016Ver = (string)session["SP2016VERSION"];
-            string sp2019Ver = (string)session["SP2019VERSION"];
+            string sp2007Ver = session["SP2007VERSION"];
+            string sp2010Ver = session["SP2010VERSION"];
+            string sp2013Ver = session["SP2013VERSION"];
+            string sp2016Ver = session["SP2016VERSION"];
+            string sp2019Ver = session["SP2019VERSION"];
 
             if (!String.IsNullOrEmpty(sp2007Ver))
             {
@@ -1887,7 +1883,7 @@ namespace Tordatia.DocumentConverter.Installer.CustomActions
                 // - 32 bit CLR -> C:\Windows\System32\config\systemprofile\Desktop
 
                 List<string> sysFolders = new List<string>();
-                if (String.IsNullOrEmpty((string)session["VersionNT64"]))
+                if (String.IsNullOrEmpty(session["VersionNT64"]))
                 {
                     // 32bit OS
                     Log(session, String.Format("32-bit OS ({0}) detected.", session["VersionNT64"]));
@@ -1901,10 +1897,10 @@ namespace Tordatia.DocumentConverter.Installer.CustomActions
                     sysFolders.Add(@"\SysWOW64\config\systemprofile\Desktop");
                 }
 
-                if (!String.IsNullOrEmpty(((string)session["VersionNT"])) && (Convert.ToInt32((string)session["VersionNT"]) >= 600))
+                if (!String.IsNullOrEmpty(session["VersionNT"]) && (Convert.ToInt32(session["VersionNT"]) >= 600))
                 {
                     // Windows Vista or newer version (Windows 7...)
-                    string windowsFolder = (string)session["WindowsFolder"];
+                    string windowsFolder = session["WindowsFolder"];
 
                     bool needToConfigureDeskopFolder = false;
                     foreach (string sysFolder in sysFolders)
@@ -1943,15 +1939,15 @@ namespace Tordatia.DocumentConverter.Installer.CustomActions
             try
             {
                 string spVersion = "";
-                if (!String.IsNullOrEmpty((string)session["SP2013VERSION"]))
+                if (!String.IsNullOrEmpty(session["SP2013VERSION"]))
                 {
                     spVersion = "2013";
                 }
-                else if (!String.IsNullOrEmpty((string)session["SP2016VERSION"]))
+                else if (!String.IsNullOrEmpty(session["SP2016VERSION"]))
                 {
                     spVersion = "2016";
                 }
-                else if (!String.IsNullOrEmpty((string)session["SP2019VERSION"]))
+                else if (!String.IsNullOrEmpty(session["SP2019VERSION"]))
                 {
                     spVersion = "2019";
                 }
