@@ -40,7 +40,7 @@ namespace Tordatia.SharePoint.Common
         /// Keeps a backup copy of a file beside it (name.yyyyMMddHHmmss.bak) before the file is rewritten.
         /// </summary>
         /// <param name="path">File about to be rewritten</param>
-        internal static void fr(string path)
+        internal static void BackupFile(string path)
         {
             File.Copy(path, string.Format("{0}.{1:yyyyMMddHHmmss}.bak", path, DateTime.Now), true);
         }

@@ -6,16 +6,15 @@ namespace Tordatia.SharePoint.Common
     {
         internal static void DeployFiles(DeploymentResource resource)
         {
-            string text = CompatibilityHelper.GetGenericSetupPath(string.Empty);
-            string searchPath = Path.Combine(text, resource.HiveSourcePath);
+            string hivePath = CompatibilityHelper.GetGenericSetupPath(string.Empty);
+            string searchPath = Path.Combine(hivePath, resource.HiveSourcePath);
             string[] files = Directory.GetFiles(Path.GetDirectoryName(searchPath), Path.GetFileName(searchPath));
-            string text2 = Path.Combine(text, resource.HiveDestinationPath);
-            if (Directory.Exists(text2))
+            string destinationFolder = Path.Combine(hivePath, resource.HiveDestinationPath);
+            if (Directory.Exists(destinationFolder))
             {
-                string[] array = files;
-                foreach (string sourceFileName in array)
+                foreach (string sourceFileName in files)
                 {
-                    string destFileName = Path.Combine(text2, Path.GetFileName(sourceFileName));
+                    string destFileName = Path.Combine(destinationFolder, Path.GetFileName(sourceFileName));
                     if (resource.Destination == DeploymentResourceDestination.Delete)
                     {
                         File.Delete(destFileName);

@@ -9,33 +9,32 @@ namespace Tordatia.SharePoint.Common
     {
         internal static void ApplySiteMapResources(DeploymentResource resource)
         {
-            List<XmlElement> list = new List<XmlElement>();
-            string text = CompatibilityHelper.GetGenericSetupPath(string.Empty);
-            string path = Path.Combine(text, resource.HiveSourcePath);
+            List<XmlElement> elements = new List<XmlElement>();
+            string hivePath = CompatibilityHelper.GetGenericSetupPath(string.Empty);
+            string path = Path.Combine(hivePath, resource.HiveSourcePath);
             string[] files = Directory.GetFiles(Path.GetDirectoryName(path), Path.GetFileName(path));
-            string[] array = files;
-            foreach (string text2 in array)
+            foreach (string file in files)
             {
-                list.AddRange(LoadElementsFromFile(text2));
+                elements.AddRange(LoadElementsFromFile(file));
             }
 
-            if (list.Count <= 0)
+            if (elements.Count <= 0)
             {
                 return;
             }
 
-            List<SPWebService> list2 = new List<SPWebService>();
+            List<SPWebService> services = new List<SPWebService>();
             if (resource.Destination == DeploymentResourceDestination.CentralAdministration || resource.Destination == DeploymentResourceDestination.Both)
             {
-                list2.Add(SPWebService.AdministrationService);
+                services.Add(SPWebService.AdministrationService);
             }
 
             if (resource.Destination == DeploymentResourceDestination.WebApplications || resource.Destination == DeploymentResourceDestination.Both)
             {
-                list2.Add(SPFarm.Local.Services.GetValue<SPWebService>(string.Empty));
+                services.Add(SPFarm.Local.Services.GetValue<SPWebService>(string.Empty));
             }
 
-            ApplyToWebApplicationFiles(list2, list, resource);
+            ApplyToWebApplicationFiles(services, elements, resource);
         }
 
         internal static void MergeElementsIntoFile(List<XmlElement> elements, string filePath)
@@ -43,23 +42,22 @@ namespace Tordatia.SharePoint.Common
             XmlDocument xmlDocument = new XmlDocument();
             xmlDocument.XmlResolver = null;
             xmlDocument.Load(filePath);
-            foreach (XmlElement item in elements)
+            foreach (XmlElement element in elements)
             {
-                XmlAttribute xmlAttribute = item.Attributes["path"];
-                string value = ((xmlAttribute == null) ? "/" : xmlAttribute.Value);
-                string value2 = item.Attributes["url"].Value;
-                string xpath = string.Format(".//SiteMapProvider[@siteMapFile='{0}']", value.ToLowerInvariant());
-                XmlNode xmlNode = xmlDocument.DocumentElement.SelectSingleNode(xpath);
-                if (xmlNode != null)
+                XmlAttribute pathAttribute = element.Attributes["path"];
+                string siteMapFile = ((pathAttribute == null) ? "/" : pathAttribute.Value);
+                string url = element.Attributes["url"].Value;
+                string providerXPath = string.Format(".//SiteMapProvider[@siteMapFile='{0}']", siteMapFile.ToLowerInvariant());
+                XmlNode provider = xmlDocument.DocumentElement.SelectSingleNode(providerXPath);
+                if (provider != null)
                 {
-                    string xpath2 = string.Format(".//siteMapNode[@url='{0}']", value2.ToLowerInvariant());
-                    XmlNodeList xmlNodeList = xmlNode.SelectNodes(xpath2);
-                    foreach (XmlNode item2 in xmlNodeList)
+                    string nodeXPath = string.Format(".//siteMapNode[@url='{0}']", url.ToLowerInvariant());
+                    foreach (XmlNode existingNode in provider.SelectNodes(nodeXPath))
                     {
-                        item2.ParentNode.RemoveChild(item2);
+                        existingNode.ParentNode.RemoveChild(existingNode);
                     }
 
-                    xmlNode.AppendChild(xmlDocument.ImportNode(item, true));
+                    provider.AppendChild(xmlDocument.ImportNode(element, true));
                 }
             }
 
@@ -68,25 +66,24 @@ namespace Tordatia.SharePoint.Common
 
         internal static void ApplyToWebApplicationFiles(List<SPWebService> services, List<XmlElement> elements, DeploymentResource resource)
         {
-            foreach (SPWebService item in services)
+            foreach (SPWebService service in services)
             {
-                List<string> list = new List<string>();
-                foreach (SPWebApplication item2 in item.WebApplications)
+                List<string> siteMapFiles = new List<string>();
+                foreach (SPWebApplication webApplication in service.WebApplications)
                 {
-                    string text = null;
-                    text = ((!item2.IsAdministrationWebApplication || resource.Type != DeploymentResourceType.AdminSiteMap) ? "web.sitemap" : "Web.Admin.sitemap");
-                    foreach (KeyValuePair<SPUrlZone, SPIisSettings> item3 in item2.IisSettings)
+                    string fileName = ((!webApplication.IsAdministrationWebApplication || resource.Type != DeploymentResourceType.AdminSiteMap) ? "web.sitemap" : "Web.Admin.sitemap");
+                    foreach (KeyValuePair<SPUrlZone, SPIisSettings> zone in webApplication.IisSettings)
                     {
-                        list.Add(Path.Combine(item3.Value.Path.FullName, text));
+                        siteMapFiles.Add(Path.Combine(zone.Value.Path.FullName, fileName));
                     }
                 }
 
-                foreach (string item4 in list)
+                foreach (string siteMapFile in siteMapFiles)
                 {
-                    if (File.Exists(item4))
+                    if (File.Exists(siteMapFile))
                     {
-                        DeploymentWorker.fr(item4);
-                        MergeElementsIntoFile(elements, item4);
+                        DeploymentWorker.BackupFile(siteMapFile);
+                        MergeElementsIntoFile(elements, siteMapFile);
                     }
                 }
             }
@@ -94,20 +91,19 @@ namespace Tordatia.SharePoint.Common
 
         internal static List<XmlElement> LoadElementsFromFile(string filePath)
         {
-            List<XmlElement> list = new List<XmlElement>();
+            List<XmlElement> elements = new List<XmlElement>();
             if (File.Exists(filePath))
             {
                 XmlDocument xmlDocument = new XmlDocument();
                 xmlDocument.XmlResolver = null;
                 xmlDocument.Load(filePath);
-                XmlNodeList xmlNodeList = xmlDocument.SelectNodes(".//siteMap/siteMapNode");
-                foreach (XmlNode item in xmlNodeList)
+                foreach (XmlNode node in xmlDocument.SelectNodes(".//siteMap/siteMapNode"))
                 {
-                    list.Add(item as XmlElement);
+                    elements.Add(node as XmlElement);
                 }
             }
 
-            return list;
+            return elements;
         }
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 
@@ -22,22 +21,22 @@ namespace Tordatia.SharePoint.Common
 
         private static void PatchConfigs(List<SPWebService> services)
         {
-            foreach (SPWebService item in services)
+            foreach (SPWebService service in services)
             {
-                foreach (SPWebApplication item2 in item.WebApplications)
+                foreach (SPWebApplication webApplication in service.WebApplications)
                 {
-                    foreach (KeyValuePair<SPUrlZone, SPIisSettings> item3 in item2.IisSettings)
+                    foreach (KeyValuePair<SPUrlZone, SPIisSettings> zone in webApplication.IisSettings)
                     {
-                        string text = Path.Combine(item3.Value.Path.FullName, "web.config");
-                        if (File.Exists(text))
+                        string configPath = Path.Combine(zone.Value.Path.FullName, "web.config");
+                        if (File.Exists(configPath))
                         {
                             XmlDocument xmlDocument = new XmlDocument();
                             xmlDocument.XmlResolver = null;
-                            xmlDocument.Load(text);
+                            xmlDocument.Load(configPath);
 
                             ApplyConfigFiles(xmlDocument);
-                            DeploymentWorker.fr(text);
-                            xmlDocument.Save(text);
+                            DeploymentWorker.BackupFile(configPath);
+                            xmlDocument.Save(configPath);
                         }
                     }
                 }
@@ -52,8 +51,7 @@ namespace Tordatia.SharePoint.Common
                 return;
             }
 
-            FileInfo[] array = files;
-            foreach (FileInfo fileInfo in array)
+            foreach (FileInfo fileInfo in files)
             {
                 XmlDocument xmlDocument = new XmlDocument();
                 xmlDocument.XmlResolver = null;
@@ -77,45 +75,43 @@ namespace Tordatia.SharePoint.Common
                 }
 
                 XmlElement xmlElement = (XmlElement)xmlNode.PrependChild(targetDocument.CreateElement("configSections", "Tordatia.SharePoint.DeploymentWorker"));
-                XmlAttribute xmlAttribute = targetDocument.CreateAttribute("xmlns");
-                xmlAttribute.Value = "Tordatia.SharePoint.DeploymentWorker";
-                xmlElement.Attributes.Append(xmlAttribute);
-                XmlAttribute xmlAttribute2 = targetDocument.CreateAttribute("id");
-                xmlAttribute2.Value = "Tordatia.SharePoint.DeploymentWorker";
-                xmlElement.Attributes.Append(xmlAttribute2);
+                XmlAttribute xmlnsAttribute = targetDocument.CreateAttribute("xmlns");
+                xmlnsAttribute.Value = "Tordatia.SharePoint.DeploymentWorker";
+                xmlElement.Attributes.Append(xmlnsAttribute);
+                XmlAttribute idAttribute = targetDocument.CreateAttribute("id");
+                idAttribute.Value = "Tordatia.SharePoint.DeploymentWorker";
+                xmlElement.Attributes.Append(idAttribute);
             }
 
-            XmlNode xmlNode4 = targetDocument.DocumentElement;
-            XmlNode xmlNode5 = xmlNode4["configSections"] ?? xmlNode4.AppendChild(targetDocument.CreateElement("configSections"));
+            XmlNode root = targetDocument.DocumentElement;
+            XmlNode configSections = root["configSections"] ?? root.AppendChild(targetDocument.CreateElement("configSections"));
 
-            XmlNode deploymentsNode = xmlNode5["Tordatia.SharePoint.DeploymentWorker"];
+            XmlNode deploymentsNode = configSections["Tordatia.SharePoint.DeploymentWorker"];
             if (deploymentsNode == null)
             {
-                deploymentsNode = xmlNode5.AppendChild(targetDocument.CreateElement("Tordatia.SharePoint.DeploymentWorker"));
+                deploymentsNode = configSections.AppendChild(targetDocument.CreateElement("Tordatia.SharePoint.DeploymentWorker"));
             }
-            Dictionary<Guid, bool> dictionary = GetAppliedDeployments(targetDocument);
-            IEnumerator enumerator = childNodes.GetEnumerator();
-            while (enumerator.MoveNext())
+            Dictionary<Guid, bool> appliedDeployments = GetAppliedDeployments(targetDocument);
+            foreach (XmlNode entry in childNodes)
             {
-                XmlNode xmlNode6 = (XmlNode)enumerator.Current;
-                Guid empty = Guid.Empty;
-                XmlAttribute xmlAttribute3 = xmlNode6.Attributes["deploymentId"];
-                if (xmlAttribute3 != null)
+                Guid deploymentId = Guid.Empty;
+                XmlAttribute deploymentIdAttribute = entry.Attributes["deploymentId"];
+                if (deploymentIdAttribute != null)
                 {
                     try
                     {
-                        string value = xmlAttribute3.Value;
-                        empty = new Guid(value);
-                        if (dictionary.ContainsKey(empty))
+                        string id = deploymentIdAttribute.Value;
+                        deploymentId = new Guid(id);
+                        if (appliedDeployments.ContainsKey(deploymentId))
                         {
-                            TraceProvider.WriteTrace(string.Format("The deployment file with id {0} ({1}) was skipped because the deployment has already been applied.", value, fileName), TraceProvider.TraceSeverity.Medium);
+                            TraceProvider.WriteTrace(string.Format("The deployment file with id {0} ({1}) was skipped because the deployment has already been applied.", id, fileName), TraceProvider.TraceSeverity.Medium);
                             continue;
                         }
                     }
                     catch (Exception ex)
                     {
                         TraceProvider.WriteTrace(string.Format("The deployment id in the deployment file {0} is not valid: {1}", fileName, ex.Message), TraceProvider.TraceSeverity.Medium);
-                        empty = Guid.Empty;
+                        deploymentId = Guid.Empty;
                     }
                 }
                 else
@@ -123,21 +119,21 @@ namespace Tordatia.SharePoint.Common
                     TraceProvider.WriteTrace(string.Format("The deployment file {0} does not contain a deployment id. This may cause multiple deployments to conflict each other.", fileName), TraceProvider.TraceSeverity.High);
                 }
 
-                if (xmlNode6.NodeType == XmlNodeType.Element)
+                if (entry.NodeType == XmlNodeType.Element)
                 {
-                    switch (xmlNode6.Name)
+                    switch (entry.Name)
                     {
                         case "add":
                         {
-                            if (xmlNode6.Attributes["configSource"] != null)
+                            if (entry.Attributes["configSource"] != null)
                             {
-                                string value2 = xmlNode6.Attributes["configSource"].Value;
-                                XmlNode xmlElement4 = targetDocument.SelectSingleNode(value2, xmlNamespaceManager);
-                                if (xmlElement4 != null && xmlElement4.NodeType == XmlNodeType.Element)
+                                string xpath = entry.Attributes["configSource"].Value;
+                                XmlNode target = targetDocument.SelectSingleNode(xpath, xmlNamespaceManager);
+                                if (target != null && target.NodeType == XmlNodeType.Element)
                                 {
-                                    foreach (XmlNode childNode in xmlNode6.ChildNodes)
+                                    foreach (XmlNode childNode in entry.ChildNodes)
                                     {
-                                        xmlElement4.AppendChild(targetDocument.ImportNode(childNode, true));
+                                        target.AppendChild(targetDocument.ImportNode(childNode, true));
                                     }
                                 }
                             }
@@ -147,13 +143,13 @@ namespace Tordatia.SharePoint.Common
 
                         case "remove":
                         {
-                            if (xmlNode6.Attributes["configSource"] != null)
+                            if (entry.Attributes["configSource"] != null)
                             {
-                                string value5 = xmlNode6.Attributes["configSource"].Value;
-                                XmlNode xmlElement5 = targetDocument.SelectSingleNode(value5, xmlNamespaceManager);
-                                if (xmlElement5 != null && xmlElement5.NodeType == XmlNodeType.Element && xmlElement5.ParentNode != null)
+                                string xpath = entry.Attributes["configSource"].Value;
+                                XmlNode target = targetDocument.SelectSingleNode(xpath, xmlNamespaceManager);
+                                if (target != null && target.NodeType == XmlNodeType.Element && target.ParentNode != null)
                                 {
-                                    xmlElement5.ParentNode.RemoveChild(xmlElement5);
+                                    target.ParentNode.RemoveChild(target);
                                 }
                             }
 
@@ -162,18 +158,18 @@ namespace Tordatia.SharePoint.Common
 
                         case "updateconfigsource":
                         {
-                            if (xmlNode6.Attributes["configSource"] != null)
+                            if (entry.Attributes["configSource"] != null)
                             {
-                                string value4 = xmlNode6.Attributes["configSource"].Value;
-                                XmlNode xmlElement6 = targetDocument.SelectSingleNode(value4);
-                                if (xmlElement6 != null && xmlElement6.NodeType == XmlNodeType.Element)
+                                string xpath = entry.Attributes["configSource"].Value;
+                                XmlNode target = targetDocument.SelectSingleNode(xpath);
+                                if (target != null && target.NodeType == XmlNodeType.Element)
                                 {
-                                    foreach (XmlNode item in xmlNode6.SelectNodes("*"))
+                                    foreach (XmlNode source in entry.SelectNodes("*"))
                                     {
-                                        XmlNode xmlNode7 = xmlElement6.SelectSingleNode(item.Name) ?? xmlElement6.AppendChild(targetDocument.CreateElement(item.Name));
-                                        foreach (XmlAttribute attribute in item.Attributes)
+                                        XmlNode targetChild = target.SelectSingleNode(source.Name) ?? target.AppendChild(targetDocument.CreateElement(source.Name));
+                                        foreach (XmlAttribute attribute in source.Attributes)
                                         {
-                                            SetAttributeValue(targetDocument, xmlNode7, attribute.Name, attribute.Value);
+                                            SetAttributeValue(targetDocument, targetChild, attribute.Name, attribute.Value);
                                         }
                                     }
                                 }
@@ -184,39 +180,37 @@ namespace Tordatia.SharePoint.Common
                     }
                 }
 
-                if (empty != Guid.Empty)
+                if (deploymentId != Guid.Empty)
                 {
-                    XmlNode xmlNode8 = deploymentsNode.AppendChild(targetDocument.CreateElement("deployment"));
-                    XmlAttribute xmlAttribute4 = targetDocument.CreateAttribute("deploymentId");
-                    xmlAttribute4.Value = empty.ToString();
-                    xmlNode8.Attributes.Append(xmlAttribute4);
-                    XmlAttribute xmlAttribute5 = targetDocument.CreateAttribute("deploymentFile");
-                    xmlAttribute5.Value = fileName;
-                    xmlNode8.Attributes.Append(xmlAttribute5);
-                    dictionary[empty] = true;
+                    XmlNode deployment = deploymentsNode.AppendChild(targetDocument.CreateElement("deployment"));
+                    XmlAttribute idAttribute = targetDocument.CreateAttribute("deploymentId");
+                    idAttribute.Value = deploymentId.ToString();
+                    deployment.Attributes.Append(idAttribute);
+                    XmlAttribute fileAttribute = targetDocument.CreateAttribute("deploymentFile");
+                    fileAttribute.Value = fileName;
+                    deployment.Attributes.Append(fileAttribute);
+                    appliedDeployments[deploymentId] = true;
                 }
             }
         }
 
         private static Dictionary<Guid, bool> GetAppliedDeployments(XmlDocument document)
         {
-            Dictionary<Guid, bool> dictionary = new Dictionary<Guid, bool>();
+            Dictionary<Guid, bool> deployments = new Dictionary<Guid, bool>();
             XmlNode configSections = document.DocumentElement["configSections"];
             if (configSections != null)
             {
-                XmlNode xmlNode = configSections["Tordatia.SharePoint.DeploymentWorker"];
-                if (xmlNode != null)
+                XmlNode deploymentsNode = configSections["Tordatia.SharePoint.DeploymentWorker"];
+                if (deploymentsNode != null)
                 {
-                    foreach (XmlNode xmlNode2 in xmlNode.ChildNodes)
+                    foreach (XmlNode deployment in deploymentsNode.ChildNodes)
                     {
                         try
                         {
-                            XmlAttribute xmlAttribute = xmlNode2.Attributes["deploymentId"];
-                            if (xmlAttribute != null)
+                            XmlAttribute idAttribute = deployment.Attributes["deploymentId"];
+                            if (idAttribute != null)
                             {
-                                string value = xmlAttribute.Value;
-                                Guid key = new Guid(value);
-                                dictionary[key] = true;
+                                deployments[new Guid(idAttribute.Value)] = true;
                             }
                         }
                         catch (Exception ex)
@@ -227,7 +221,7 @@ namespace Tordatia.SharePoint.Common
                 }
             }
 
-            return dictionary;
+            return deployments;
         }
 
         internal static string SetAttributeValue(XmlDocument document, XmlNode node, string attributeName, string attributeValue)

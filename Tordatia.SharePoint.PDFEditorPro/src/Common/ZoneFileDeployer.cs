@@ -8,54 +8,54 @@ namespace Tordatia.SharePoint.Common
     {
         internal static void DeployToServices(DeploymentResource resource)
         {
-            List<SPWebService> list = new List<SPWebService>();
+            List<SPWebService> services = new List<SPWebService>();
             if (resource.Destination == DeploymentResourceDestination.CentralAdministration || resource.Destination == DeploymentResourceDestination.Both)
             {
-                list.Add(SPWebService.AdministrationService);
+                services.Add(SPWebService.AdministrationService);
             }
             if (resource.Destination == DeploymentResourceDestination.WebApplications || resource.Destination == DeploymentResourceDestination.Both)
             {
-                list.Add(SPFarm.Local.Services.GetValue<SPWebService>(string.Empty));
+                services.Add(SPFarm.Local.Services.GetValue<SPWebService>(string.Empty));
             }
-            DeployToWebApplications(list, resource);
+            DeployToWebApplications(services, resource);
         }
 
         internal static void DeployToWebApplications(List<SPWebService> services, DeploymentResource resource)
         {
-            string text = CompatibilityHelper.GetGenericSetupPath(string.Empty);
+            string hivePath = CompatibilityHelper.GetGenericSetupPath(string.Empty);
 
-            foreach (SPWebService item in services)
+            foreach (SPWebService service in services)
             {
-                foreach (SPWebApplication item2 in item.WebApplications)
+                foreach (SPWebApplication webApplication in service.WebApplications)
                 {
-                    bool flag = false;
+                    bool deploy = false;
                     if (resource.Destination == DeploymentResourceDestination.Both)
                     {
-                        flag = true;
+                        deploy = true;
                     }
 
-                    if (resource.Destination == DeploymentResourceDestination.CentralAdministration && item2.IsAdministrationWebApplication)
+                    if (resource.Destination == DeploymentResourceDestination.CentralAdministration && webApplication.IsAdministrationWebApplication)
                     {
-                        flag = true;
+                        deploy = true;
                     }
 
-                    if (resource.Destination == DeploymentResourceDestination.WebApplications && !item2.IsAdministrationWebApplication)
+                    if (resource.Destination == DeploymentResourceDestination.WebApplications && !webApplication.IsAdministrationWebApplication)
                     {
-                        flag = true;
+                        deploy = true;
                     }
 
-                    if (flag)
+                    if (deploy)
                     {
-                        foreach (KeyValuePair<SPUrlZone, SPIisSettings> item3 in item2.IisSettings)
+                        foreach (KeyValuePair<SPUrlZone, SPIisSettings> zone in webApplication.IisSettings)
                         {
-                            string searchPath = Path.Combine(text, resource.HiveSourcePath);
+                            string searchPath = Path.Combine(hivePath, resource.HiveSourcePath);
                             string[] files = Directory.GetFiles(Path.GetDirectoryName(searchPath), Path.GetFileName(searchPath));
-                            foreach (string text2 in files)
+                            foreach (string file in files)
                             {
-                                if (Directory.Exists(Path.Combine(item3.Value.Path.FullName, "bin")))
+                                if (Directory.Exists(Path.Combine(zone.Value.Path.FullName, "bin")))
                                 {
-                                    string destFileName = Path.Combine(item3.Value.Path.FullName, "bin", Path.GetFileName(text2));
-                                    File.Copy(text2, destFileName, true);
+                                    string destFileName = Path.Combine(zone.Value.Path.FullName, "bin", Path.GetFileName(file));
+                                    File.Copy(file, destFileName, true);
                                 }
                             }
                         }
