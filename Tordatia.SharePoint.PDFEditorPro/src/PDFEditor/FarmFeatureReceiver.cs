@@ -38,8 +38,6 @@ namespace Tordatia.SharePoint.PDFEditor
         /// <param name="properties">SPFeatureReceiverProperties</param>
         public override void FeatureInstalled(SPFeatureReceiverProperties properties)
         {
-            Guid mainFeatureId = new Guid(Resources.MainFeatureID);
-
             try
             {
                 TraceProvider.WriteTrace(string.Format("Start FeatureInstalled {0}. Identity: {1}", properties.Definition.DisplayName, WindowsIdentity.GetCurrent().Name));
