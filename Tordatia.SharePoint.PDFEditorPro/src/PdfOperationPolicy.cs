@@ -32,7 +32,7 @@ sealed class PdfOperationPolicy
         SetWatermarkEnabled(false);
         SetSecurityEnabled(false);
         configureWatermarker();
-        pConfigureSecurity();
+        configureSecurity();
         configureRealtimeSite();
     }
     public bool IsWatermarkConfigured()
@@ -235,7 +235,7 @@ sealed class PdfOperationPolicy
         get { return eventType; }
         set { eventType = value; }
     }
-    void pConfigureSecurity()
+    void configureSecurity()
     {
         using (var helper = new Tordatia.SharePoint.DocumentConverter.PDF.Events.Configuration.SecurityListSettingsHelper(pList))
         {

@@ -67,7 +67,7 @@ sealed class SharePointFileHelper
             parentFolderUrl = new SPFieldUrlValue(parentLink).Url;
             if (parentFolderUrl.StartsWith("http://") || parentFolderUrl.StartsWith("https://"))
             {
-                parentFolderUrl = parentFolderUrl.Substring(PathTokens.ExtractNameAndVersion(parentFolderUrl).Length);
+                parentFolderUrl = parentFolderUrl.Substring(PathTokens.GetSchemeAndAuthority(parentFolderUrl).Length);
             }
         }
         currentFolderUrl = null;
@@ -84,7 +84,7 @@ sealed class SharePointFileHelper
             currentFolderUrl = new SPFieldUrlValue(currentLink).Url;
             if (currentFolderUrl.StartsWith("http://") || currentFolderUrl.StartsWith("https://"))
             {
-                currentFolderUrl = currentFolderUrl.Substring(PathTokens.ExtractNameAndVersion(currentFolderUrl).Length);
+                currentFolderUrl = currentFolderUrl.Substring(PathTokens.GetSchemeAndAuthority(currentFolderUrl).Length);
             }
         }
     }
@@ -203,7 +203,7 @@ sealed class SharePointFileHelper
     {
         if (file.Exists)
         {
-            if (file.Item.ParentList.ForceCheckout || pToCheckout())
+            if (file.Item.ParentList.ForceCheckout || ShouldCheckOut())
             {
                 if (file.CheckOutType == SPFile.SPCheckOutType.None)
                 {
@@ -318,16 +318,16 @@ sealed class SharePointFileHelper
                 srcFile = web.Files.Add(srcFile.Url, writeStream, properties, true);
             }
         }
-        if (!srcFile.Item.ParentList.ForceCheckout && pToCheckout())
+        if (!srcFile.Item.ParentList.ForceCheckout && ShouldCheckOut())
         {
             if (srcFile.CheckOutType == SPFile.SPCheckOutType.None)
             {
-                if (!pToCheckin(srcFile))
+                if (!CanCheckIn(srcFile))
                 {
                     srcFile.CheckOut();
                 }
             }
-            else if (pToCheckin(srcFile))
+            else if (CanCheckIn(srcFile))
             {
                 srcFile.CheckIn(null);
             }
@@ -419,27 +419,27 @@ sealed class SharePointFileHelper
     {
         return string.Format(ResourceManager.GetResourceString("DisplayCheckoutFailedMessage"), file.Name, GetUserAccountName(file.CheckedOutByUser), file.CheckedOutDate.ToString("dd/MM/yyyy"));
     }
-    internal static string GetCheckoutMode()
+    internal static string GetPrintQuality()
     {
-        string isSp = Tordatia.SharePoint.Configuration.STSAdmProperty.GetProperty("PDFCONVERTER_SP_DECORATOR");
-        if (!string.IsNullOrWhiteSpace(isSp))
+        string printQuality = Tordatia.SharePoint.Configuration.STSAdmProperty.GetProperty("PDFCONVERTER_SP_DECORATOR");
+        if (!string.IsNullOrWhiteSpace(printQuality))
         {
-            if ("0".Equals(isSp.Trim(), StringComparison.OrdinalIgnoreCase))
+            if ("0".Equals(printQuality.Trim(), StringComparison.OrdinalIgnoreCase))
             {
                 return "0";
             }
-            if ("1".Equals(isSp.Trim(), StringComparison.OrdinalIgnoreCase))
+            if ("1".Equals(printQuality.Trim(), StringComparison.OrdinalIgnoreCase))
             {
                 return "1";
             }
-            if ("A".Equals(isSp.Trim(), StringComparison.OrdinalIgnoreCase))
+            if ("A".Equals(printQuality.Trim(), StringComparison.OrdinalIgnoreCase))
             {
                 return "A";
             }
         }
         return string.Empty;
     }
-    static bool pToCheckout()
+    static bool ShouldCheckOut()
     {
         bool checkout = false;
         string checkoutSetting = Tordatia.SharePoint.Configuration.STSAdmProperty.GetProperty("PDFCONVERTER_SP_SAVE_DISABLE_CHECKOUT");
@@ -449,7 +449,7 @@ sealed class SharePointFileHelper
         }
         return checkout;
     }
-    static bool pToCheckin(SPFile file)
+    static bool CanCheckIn(SPFile file)
     {
         foreach (SPField field in file.Item.ContentType.Fields)
         {

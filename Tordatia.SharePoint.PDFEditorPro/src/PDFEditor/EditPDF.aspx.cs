@@ -223,7 +223,7 @@ namespace Tordatia.SharePoint.PDFEditor
 						_LicenseParameter = String.Format(Constants.QUERYPARAM_FORMAT_LICENSE, HTMLEncodeLicense(license.License));
 					}
 
-					_PrintQuality = SharePointFileHelper.GetCheckoutMode();
+					_PrintQuality = SharePointFileHelper.GetPrintQuality();
 
 					ValidateQueryParameters(); // Throws Exceptions when not valid
 

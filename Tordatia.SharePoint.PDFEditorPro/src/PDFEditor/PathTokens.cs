@@ -21,7 +21,7 @@ namespace Tordatia.SharePoint.PDFEditor
 		/// Scheme and authority of an absolute URL ("http://host:port"), as written in the URL.
 		/// </summary>
 		/// <param name="url">Absolute URL</param>
-		public static string ExtractNameAndVersion(string url)
+		public static string GetSchemeAndAuthority(string url)
 		{
 			int end = url.IndexOf(Constants.URL_PATH_SEPARATOR, url.IndexOf(Constants.URL_STRING_PROTOCOL) + Constants.URL_STRING_PROTOCOL.Length);
 

@@ -128,7 +128,7 @@ namespace Tordatia.SharePoint.PDFEditor
 			{
 				if (inputFolderPath.StartsWith(Constants.URL_PATH_SEPARATOR))
 				{
-					completefolderPath = PathTokens.ExtractNameAndVersion(web.Site.Url) + inputFolderPath;
+					completefolderPath = PathTokens.GetSchemeAndAuthority(web.Site.Url) + inputFolderPath;
 				}
 				else
 				{

@@ -148,7 +148,7 @@ namespace Tordatia.Tests.Pages
 			string name = PathTokens.ReplaceTemplateTokens("%FILENAME%-%USERNAME%-%ACCOUNTNAME%-%DATE%-%TIME%.pdf", "Contract.pdf", "Alice Smith", @"CONTOSO\alice", new DateTime(2024, 3, 5, 14, 30, 0));
 
 			Assert.Equal("Contract-Alice Smith-CONTOSO_alice-2024-03-05-14-30-00.pdf", PathTokens.ReplaceSeparators(name));
-			Assert.Equal("http://host:8080", PathTokens.ExtractNameAndVersion("http://host:8080/sites/docs/Contract.pdf"));
+			Assert.Equal("http://host:8080", PathTokens.GetSchemeAndAuthority("http://host:8080/sites/docs/Contract.pdf"));
 		}
 	}
 }

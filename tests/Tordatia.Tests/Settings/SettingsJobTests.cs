@@ -43,7 +43,7 @@ namespace Tordatia.Tests.Settings
             HttpContext.Current.User = new GenericPrincipal(new GenericIdentity(Alice), new string[0]);
             try
             {
-                Assert.Equal("A", SharePointFileHelper.GetCheckoutMode());
+                Assert.Equal("A", SharePointFileHelper.GetPrintQuality());
                 Assert.True(new SkipMetaDataFieldNames().Contains("owner"));
                 Assert.False(new SkipMetaDataFieldNames().Contains("Title"));
 
