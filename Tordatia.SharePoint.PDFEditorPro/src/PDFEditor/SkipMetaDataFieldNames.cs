@@ -20,9 +20,9 @@ namespace Tordatia.SharePoint.PDFEditor
 		{
 			_nameList = new List<string>();
 
-			_nameList.Add("id".Trim().ToLower());
-			_nameList.Add("content type".Trim().ToLower());
-			_nameList.Add("content type id".Trim().ToLower());
+			_nameList.Add("id");
+			_nameList.Add("content type");
+			_nameList.Add("content type id");
 
 			string skipFieldNamesList = STSAdmProperty.GetProperty(ConfigPropertyKeys.SKIP_METADATA_FIELDS_KEY);
 
