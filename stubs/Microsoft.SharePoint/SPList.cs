@@ -31,7 +31,7 @@ namespace Microsoft.SharePoint
 		public readonly List<SPField> Fields = new List<SPField>();
 		public readonly List<ItemData> Items = new List<ItemData>();
 
-		public ListData(WebData web, XElement element, string folder)
+		public ListData(XElement element, string folder)
 		{
 			Id = element.Attribute("id") != null ? new Guid((string)element.Attribute("id")) : Guid.NewGuid();
 			Title = (string)element.Attribute("title");

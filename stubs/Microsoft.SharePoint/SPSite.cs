@@ -361,7 +361,7 @@ namespace Microsoft.SharePoint
 			SPPersistedObject.ReadProperties(element, AllProperties);
 			foreach (XElement list in element.Elements("List"))
 			{
-				Lists.Add(new ListData(this, list, folder));
+				Lists.Add(new ListData(list, folder));
 			}
 			foreach (XElement web in element.Elements("Web"))
 			{
